@@ -31,7 +31,7 @@ namespace BetterStorm
                 HarmonyMethod transpiler = new HarmonyMethod(typeof(ClimateCompatibility), "Transpiler")
                 {
                     priority = Priority.Last,
-                    after = new[] { "com.modmaker.sailwind.windconfigurator" }
+                    after = new[] { "com.jdoe.sailwind.windconfigurator" }
                 };
                 // Patch failures are caught so the rest of the plugin still loads.
                 harmony.Patch(target, transpiler: transpiler);
@@ -56,7 +56,7 @@ namespace BetterStorm
         /// </summary>
         [HarmonyTranspiler]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.modmaker.sailwind.windconfigurator")]
+        [HarmonyAfter("com.jdoe.sailwind.windconfigurator")]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             => StormWindIlRewriter.RewriteVanilla(instructions);
     }

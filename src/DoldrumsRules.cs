@@ -163,7 +163,7 @@ namespace BetterStorm
     internal static class DoldrumsWindTargetPatch
     {
         // Low priority, so other mods can finish making roll-time decisions before the lock is restored.
-        [HarmonyLib.HarmonyPostfix, HarmonyLib.HarmonyPriority(0), HarmonyLib.HarmonyAfter("com.modmaker.climate", "com.modmaker.sailwind.windconfigurator", "ModMaker.WindTotem")]
+        [HarmonyLib.HarmonyPostfix, HarmonyLib.HarmonyPriority(0), HarmonyLib.HarmonyAfter("com.modauthor.climate", "com.jdoe.sailwind.windconfigurator", "BriviLin.WindTotem")]
         static void Postfix(Wind __instance)
         {
             DoldrumsWind.AfterRoll(__instance);

@@ -104,7 +104,7 @@ namespace BetterStorm
         /// <summary>
         /// When set, this replaces the scene's fog colour in the base term.
         /// </summary>
-        internal float? BaseFog { get; set; }
+        internal Color? BaseFog { get; set; }
         /// <summary>
         /// -1 differs from any SunLift of zero or more by more than SunLiftStep, so the first
         /// comparison rebuilds.

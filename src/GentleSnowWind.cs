@@ -11,7 +11,7 @@ namespace BetterStorm
     {
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.sampleauthor.climate", "com.otherauthor.sailwind.windconfigurator", "BriviLin.WindTotem")]
+        [HarmonyAfter("com.modauthor.climate", "com.jdoe.sailwind.windconfigurator", "BriviLin.WindTotem")]
         private static void Postfix(Wind __instance)
         {
             GentleSnowWind.AfterRoll(__instance);
@@ -123,7 +123,7 @@ namespace BetterStorm
     {
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.otherauthor.sailwind.windconfigurator", "com.sampleauthor.climate")]
+        [HarmonyAfter("com.jdoe.sailwind.windconfigurator", "com.modauthor.climate")]
         private static void Postfix(ref Vector3 ___currentWindTarget)
         {
             if (!StormInfluenceService.TryGetCurrent(out StormInfluence influence) || !influence.IsGentleSnow || !GentleSnowRules.InCore(influence.CenterDistance))

@@ -106,7 +106,7 @@ namespace BetterStorm
     {
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter(new[] { "com.climate-author.climate", "com.configurator-author.sailwind.windconfigurator", "BriviLin.WindTotem" })]
+        [HarmonyAfter(new[] { "com.modauthor.climate", "com.jdoe.sailwind.windconfigurator", "BriviLin.WindTotem" })]
         private static void Postfix(Wind __instance)
         {
             StormEyeWind.AfterRoll(__instance);

@@ -171,3 +171,107 @@ internal static class ThunderPoolRegistry
         Pools.Clear();
     }
 }
+
+/// <summary>
+/// A few thunder sources per lightning object, copied from its own source. Each thunder plays from
+/// the fixed world point of its strike, so overlapping thunders use separate sources.
+/// </summary>
+internal sealed class ThunderEmitterPool
+{
+    private const int Size = 4;
+
+    private readonly WanderingStormLightning owner;
+    private readonly UnityEngine.AudioSource template;
+    private readonly List<UnityEngine.AudioSource> sources = new();
+    private int next;
+
+    internal ThunderEmitterPool(WanderingStormLightning owner, UnityEngine.AudioSource template)
+    {
+        this.owner = owner;
+        this.template = template;
+    }
+
+    internal void Play(UnityEngine.Vector3 fixedWorldPosition, UnityEngine.AudioClip clip, float delay, float maximumDistance)
+    {
+        var source = Take();
+        // The shifting world carries the point along when the world recentres.
+        if (Refs.shiftingWorld != null && source.transform.parent != Refs.shiftingWorld)
+            source.transform.SetParent(Refs.shiftingWorld, true);
+        source.transform.position = fixedWorldPosition;
+        source.clip = clip;
+        // Fully 3D and fading linearly to silence at the profile's distance.
+        source.spatialBlend = 1.0f;
+        source.rolloffMode = UnityEngine.AudioRolloffMode.Linear;
+        source.maxDistance = maximumDistance;
+        source.PlayDelayed(delay);
+    }
+
+    /// <summary>
+    /// A free source, a new one while the pool is short of its size, else the next one in turn.
+    /// </summary>
+    private UnityEngine.AudioSource Take()
+    {
+        sources.RemoveAll(source => source == null);
+        foreach (var source in sources)
+        {
+            if (!source.isPlaying)
+                return source;
+        }
+
+        if (sources.Count < Size)
+        {
+            var emitter = new UnityEngine.GameObject("Better Storm thunder (" + (owner != null ? owner.name : "lightning") + ")");
+            var source = emitter.AddComponent<UnityEngine.AudioSource>();
+            source.playOnAwake = false;
+            if (template != null)
+            {
+                source.volume = template.volume;
+                source.pitch = template.pitch;
+                source.priority = template.priority;
+                source.dopplerLevel = template.dopplerLevel;
+                source.minDistance = template.minDistance;
+            }
+            sources.Add(source);
+            return source;
+        }
+
+        next = (next + 1) % sources.Count;
+        sources[next].Stop();
+        return sources[next];
+    }
+
+    internal void StopAll()
+    {
+        foreach (var source in sources)
+        {
+            if (source != null)
+                source.Stop();
+        }
+    }
+
+    internal void Dispose()
+    {
+        foreach (var source in sources)
+        {
+            if (source != null)
+                UnityEngine.Object.Destroy(source.gameObject);
+        }
+        sources.Clear();
+    }
+}
+
+/// <summary>
+/// What every lightning flash shares, after its profile's range and intensity are set.
+/// </summary>
+internal static class GlobalLightningSettings
+{
+    private static readonly UnityEngine.Color FlashColour = new(0.85f, 0.9f, 1.0f, 1.0f);
+
+    internal static void ApplyToLight(UnityEngine.Light light)
+    {
+        light.type = UnityEngine.LightType.Point;
+        light.color = FlashColour;
+        // A flash is too short for its shadows to read.
+        light.shadowStrength = 0.0f;
+    }
+}

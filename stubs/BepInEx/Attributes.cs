@@ -1,0 +1,43 @@
+// Stand-in for BepInEx 5: the attributes a plugin class carries.
+using System;
+
+namespace BepInEx;
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+public class BepInPlugin : Attribute
+{
+    public BepInPlugin(string GUID, string Name, string Version)
+    {
+        this.GUID = GUID;
+        this.Name = Name;
+        // BepInEx leaves the version null when it does not parse.
+        this.Version = System.Version.TryParse(Version, out var parsed) ? parsed : null;
+    }
+
+    public string GUID { get; }
+
+    public string Name { get; }
+
+    public Version Version { get; }
+}
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public class BepInDependency : Attribute
+{
+    [Flags]
+    public enum DependencyFlags
+    {
+        HardDependency = 1,
+        SoftDependency = 2,
+    }
+
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+    {
+        this.DependencyGUID = DependencyGUID;
+        this.Flags = Flags;
+    }
+
+    public string DependencyGUID { get; }
+
+    public DependencyFlags Flags { get; }
+}
