@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+// The engine, the loader and the plugin keep one static world, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BetterStorm.Tests
+{
+    /// <summary>
+    /// Starts the game and the plugin as the host does: the game's scene, the loader loading the
+    /// built plugin (and the other plugins' stand-ins when asked), then a new session loaded from an
+    /// empty save so that nothing carries over from the previous test.
+    /// </summary>
+    internal sealed class GameHarness : IDisposable, ILogListener
+    {
+        internal static readonly string Bin = AppContext.BaseDirectory;
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "betterstorm-test-" + Guid.NewGuid().ToString("N"));
+
+        internal GameScene Scene { get; }
+        internal List<string> Log { get; } = new List<string>();
+        internal List<string> Errors { get; } = new List<string>();
+
+        internal BetterStormPlugin Plugin => BetterStormPlugin.Instance;
+
+        internal GameHarness(GameSceneOptions options = null, bool otherPlugins = false, string save = null)
+        {
+            Chainloader.Reset();
+            EngineLoop.Reset();
+            UnityEngine.Random.InitState(1);
+            Directory.CreateDirectory(folder);
+            Paths.ConfigPath = Path.Combine(folder, "config");
+            BepInEx.Logging.Logger.Listeners.Add(this);
+            Application.logMessageReceived += OnEngineLog;
+
+            Scene = GameScene.Build(options ?? new GameSceneOptions());
+            if (otherPlugins)
+            {
+                Chainloader.LoadPlugins(PluginFolder("stand-ins", "StandInPlugins.dll"));
+                new GameObject("Crest Ocean").AddComponent<Crest.OceanRenderer>();
+            }
+            Chainloader.LoadPlugins(PluginFolder("plugins", "BetterStorm.dll"));
+            LoadGame(save ?? "[game]\n[modData]\n");
+            // Start runs on the first frame.
+            Step(0.1f);
+        }
+
+        /// <summary>
+        /// The loader reads a folder, so the built dll is copied into one of its own.
+        /// </summary>
+        private static string PluginFolder(string name, string dll)
+        {
+            string plugins = Path.Combine(Bin, "BepInEx", name);
+            Directory.CreateDirectory(plugins);
+            File.Copy(Path.Combine(Bin, dll), Path.Combine(plugins, dll), true);
+            return plugins;
+        }
+
+        /// <summary>
+        /// Loads a save file written from the given text, as the game does.
+        /// </summary>
+        internal void LoadGame(string text)
+        {
+            string path = Path.Combine(folder, "load.sav");
+            File.WriteAllText(path, text);
+            Scene.SaveLoad.LoadGame(path);
+        }
+
+        internal string SaveGame()
+        {
+            string path = Path.Combine(folder, "save.sav");
+            Scene.SaveLoad.SaveGame(path);
+            return File.ReadAllText(path);
+        }
+
+        internal void Step(float seconds, float frame = 0.5f)
+        {
+            for (float done = 0f; done < seconds; done += frame)
+            {
+                EngineLoop.Step(Math.Min(frame, seconds - done));
+            }
+        }
+
+        /// <summary>
+        /// Puts the player at the given horizontal offset from a transform (storms sit at sea level).
+        /// </summary>
+        internal void PlayerAt(Transform near, float x, float z)
+        {
+            Scene.Player.position = near.position + new Vector3(x, 0f, z);
+        }
+
+        internal ModStormController Storm(CustomStormId id) => ModStormFactory.Find(id);
+
+        public void LogEvent(object sender, LogEventArgs eventArgs)
+        {
+            Log.Add(eventArgs.Data?.ToString());
+            if ((eventArgs.Level & (LogLevel.Error | LogLevel.Fatal)) != 0)
+            {
+                Errors.Add(eventArgs.Data?.ToString());
+            }
+        }
+
+        private void OnEngineLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error || type == LogType.Exception)
+            {
+                Errors.Add(condition + "\n" + stackTrace);
+            }
+        }
+
+        public void Dispose()
+        {
+            // The other plugins' stand-ins patch the game for as long as the process lives, as
+            // plugins do; the next test starts without them.
+            foreach (string guid in new[] { "com.modauthor.climate", "BriviLin.WindTotem", "com.skyauthor.realisticskies", "BriviLin.AlternativeEmeraldSea" })
+            {
+                new HarmonyLib.Harmony(guid).UnpatchAll(guid);
+            }
+            Chainloader.Reset();
+            EngineLoop.Reset();
+            BepInEx.Logging.Logger.Listeners.Remove(this);
+            Application.logMessageReceived -= OnEngineLog;
+            Directory.Delete(folder, true);
+        }
+    }
+}
