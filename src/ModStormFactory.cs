@@ -20,11 +20,21 @@ namespace BetterStorm
         private static WeatherStorms builtFor;
         private static bool? formationBuilt;
 
+        private static WanderingStorm[] gameStorms;
+
         /// <summary>
         /// The game's own storms in the game's order, which the save keys of their awake states
-        /// count by. Null until the storms exist.
+        /// count by. Null until the storms exist. A save loaded before the first frame of play
+        /// finds the game's array itself, before the custom storms are added to it.
         /// </summary>
-        internal static WanderingStorm[] GameStorms { get; private set; }
+        internal static WanderingStorm[] GameStorms
+        {
+            get
+            {
+                WeatherStorms weatherStorms = WeatherStorms.instance;
+                return weatherStorms != null && weatherStorms != builtFor ? StormAccess.Storms(weatherStorms) : gameStorms;
+            }
+        }
 
         internal static ModStormController Find(CustomStormId id)
         {
@@ -56,7 +66,7 @@ namespace BetterStorm
             }
 
             builtFor = weatherStorms;
-            GameStorms = storms;
+            gameStorms = storms;
             formationBuilt = null;
             WanderingStorm template = storms[0];
             List<WanderingStorm> all = new List<WanderingStorm>(storms);

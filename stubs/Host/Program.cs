@@ -80,11 +80,6 @@ static class Program
             scene.SaveLoad.LoadGame(load);
             Console.WriteLine("Loaded " + load);
         }
-        if (draw)
-        {
-            DrawSettings();
-        }
-
         Vector3 heading = Quaternion.Euler(0f, course, 0f) * Vector3.forward;
         float next = 0f;
         for (float time = 0f; time <= seconds; time += step)
@@ -92,6 +87,12 @@ static class Program
             scene.Player.position += heading * speed * step;
             scene.Player.rotation = Quaternion.Euler(0f, course, 0f);
             EngineLoop.Step(step);
+            // After the first frame, once every plugin has started and the storms are made.
+            if (draw)
+            {
+                DrawSettings();
+                draw = false;
+            }
             if (time >= next)
             {
                 next += every;

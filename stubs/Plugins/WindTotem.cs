@@ -34,7 +34,11 @@ namespace WindTotem
             owner = orb;
             heldWind = wind;
             if (Wind.instance != null)
+            {
                 WindTarget(Wind.instance) = wind;
+                // A roll at once too, so mods that adjust each roll take the held wind from it.
+                WindTimer(Wind.instance) = 0f;
+            }
         }
 
         public static void Release()

@@ -39,6 +39,7 @@ namespace BetterStorm.Tests
             BepInEx.Logging.Logger.Listeners.Add(this);
             Application.logMessageReceived += OnEngineLog;
 
+            ForgetLookUps();
             Scene = GameScene.Build(options ?? new GameSceneOptions());
             if (otherPlugins)
             {
@@ -49,6 +50,22 @@ namespace BetterStorm.Tests
             LoadGame(save ?? "[game]\n[modData]\n");
             // Start runs on the first frame.
             Step(0.1f);
+        }
+
+        /// <summary>
+        /// The plugin looks the other plugins up once, as a game loads them once; to the plugin each
+        /// harness is a new game. The snow palette's refresh runs on unscaled time, which starts
+        /// again from 0 with each harness.
+        /// </summary>
+        private static void ForgetLookUps()
+        {
+            foreach (string field in new[] { "looked", "searched", "broken" })
+            {
+                HarmonyLib.AccessTools.Field(typeof(AlternativeOceanColorLink), field).SetValue(null, false);
+            }
+            HarmonyLib.AccessTools.Field(typeof(WindTotemCompatibility), "resolved").SetValue(null, false);
+            HarmonyLib.AccessTools.Field(typeof(RealisticSkiesCompatibility), "resolved").SetValue(null, false);
+            HarmonyLib.AccessTools.Field(typeof(GentleSnowBefore), "next").SetValue(null, 0f);
         }
 
         /// <summary>
