@@ -2,6 +2,7 @@
 // plugins through the BepInEx stand-in, sails the player and steps the engine stand-in's frames,
 // printing the plugins' log and a status line per in-game interval.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -87,6 +88,7 @@ static class Program
             scene.Player.position += heading * speed * step;
             scene.Player.rotation = Quaternion.Euler(0f, course, 0f);
             EngineLoop.Step(step);
+            WatchThunder(time);
             // After the first frame, once every plugin has started and the storms are made.
             if (draw)
             {
@@ -96,7 +98,7 @@ static class Program
             if (time >= next)
             {
                 next += every;
-                Console.WriteLine(Status(scene, time));
+                Console.WriteLine(Status(scene, time) + (plugins ? Others(scene) : ""));
             }
         }
 
@@ -151,6 +153,48 @@ static class Program
             Rate("Better Storm Rain", " storm rain"), Rate("Better Storm Snow", " snow"), Rate("Better Storm Sand", " sand"),
             RenderSettings.fogDensity, compass,
             music != null && music.clip != null ? music.clip.name + " " + (music.isPlaying ? "playing" : "stopped") + " vol " + music.volume.ToString("0.00", CultureInfo.InvariantCulture) : "none");
+    }
+
+    static readonly Dictionary<AudioSource, float> waiting = new Dictionary<AudioSource, float>();
+
+    // A strike near enough to be heard shows as a pooled thunder source starting to play at the
+    // strike's point; its thunder as that source advancing once its delay has passed.
+    static void WatchThunder(float time)
+    {
+        AudioSource[] pool = UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(s => s.name.StartsWith("Better Storm thunder")).ToArray();
+        foreach (AudioSource source in pool)
+        {
+            if (!source.isPlaying)
+            {
+                waiting.Remove(source);
+                continue;
+            }
+            if (!waiting.ContainsKey(source))
+            {
+                waiting[source] = time;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[{0,5:0}s] strike {1:0} m away; thunder pool {2} sources, {3} playing",
+                    time, Vector3.Distance(source.transform.position, Refs.observerMirror.position), pool.Length, pool.Count(s => s.isPlaying)));
+            }
+            if (waiting[source] >= 0f && source.time > 0f)
+            {
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[{0,5:0}s] thunder heard {1:0.0} s after its strike", time, time - waiting[source]));
+                waiting[source] = -1f;
+            }
+        }
+    }
+
+    // What the other plugins show: the HUD's heading and clock, the navigation suite's card, the
+    // realistic stars' alpha and the sea's colour.
+    static string Others(GameScene scene)
+    {
+        EngineLoop.DrawGui();
+        string hud = string.Join(" ", GUILayout.Drawn.Where(c => c.Kind == "Label" && (c.Text.StartsWith("Heading") || c.Text.StartsWith("Time"))).Select(c => c.Text));
+        GameObject card = GameObject.Find("Card");
+        GameObject stars = GameObject.Find("Realistic Stars");
+        Color sea = scene.Ocean.GetComponent<Renderer>().sharedMaterial.GetColor("_SkyBase");
+        return string.Format(CultureInfo.InvariantCulture, " | hud {0} | card {1:+0;-0;0} | stars {2:0.00} | sea {3:0.00},{4:0.00},{5:0.00}",
+            hud, card != null ? Mathf.DeltaAngle(0f, card.transform.eulerAngles.y) : 0f,
+            stars != null ? stars.GetComponent<Renderer>().sharedMaterial.color.a : 0f, sea.r, sea.g, sea.b);
     }
 
     static string Rate(string name, string label)
