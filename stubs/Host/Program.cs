@@ -107,8 +107,6 @@ static class Program
             scene.SaveLoad.SaveGame(save);
             Console.WriteLine("Saved " + save);
         }
-        Chainloader.Reset();
-        EngineLoop.Reset();
         return 0;
     }
 
