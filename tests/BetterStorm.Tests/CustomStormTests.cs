@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -9,20 +8,6 @@ namespace BetterStorm.Tests
 {
     public class CustomStormTests
     {
-        /// <summary>
-        /// A save with the given storms awake at the given places (x, z).
-        /// </summary>
-        private static string Save(params (string key, float x, float z)[] storms)
-        {
-            string text = "[game]\nday=1\ntime=12\nboat=0,0,0\n[modData]\n";
-            foreach (var (key, x, z) in storms)
-            {
-                text += "BriviLin.BetterStorm." + key + "-awake.v1=1\n" +
-                        string.Format(CultureInfo.InvariantCulture, "BriviLin.BetterStorm.{0}-position.v2={1},0,{2}\n", key, x, z);
-            }
-            return text;
-        }
-
         private static string KeyOf(StormDefinition definition) => definition.SaveKey.Replace("BriviLin.BetterStorm.", "").Replace("-position.v2", "");
 
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
@@ -32,7 +17,7 @@ namespace BetterStorm.Tests
         {
             // North of Gentle Snow's limit and near High Pressure's, so neither is parked; 14 km apart on a ring.
             var storms = StormCatalog.Custom.Select((d, i) => (KeyOf(d), 20000f * Mathf.Cos(i * 0.7f), 20000f * Mathf.Sin(i * 0.7f))).ToArray();
-            using (var game = new GameHarness(new GameSceneOptions { latitude = 37.5f }, false, Save(storms)))
+            using (var game = new GameHarness(new GameSceneOptions { latitude = 37.5f }, false, GameHarness.SaveWith(storms)))
             {
                 game.Step(1f);
                 WanderingStorm[] all = StormAccess.Storms(game.Scene.WeatherStorms);
@@ -72,7 +57,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void StormsRelocatePastTheRangeAndParkByLatitude()
         {
-            using (var game = new GameHarness(null, false, Save(("squall-1", 0f, 0f), ("gentle-snow", 0f, 0f), ("high-pressure", 0f, 0f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("squall-1", 0f, 0f), ("gentle-snow", 0f, 0f), ("high-pressure", 0f, 0f))))
             {
                 Transform squall = game.Storm(CustomStormId.Squall1).transform;
                 Transform snow = game.Storm(CustomStormId.GentleSnow).transform;
@@ -133,7 +118,7 @@ namespace BetterStorm.Tests
         public void MagneticMistCapturesFollowsReleasesAndCoolsDown()
         {
             float edge = MagneticMistRules.CoreRadius;
-            using (var game = new GameHarness(null, false, Save(("magnetic-mist", 0f, edge + 300f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("magnetic-mist", 0f, edge + 300f))))
             {
                 Transform mist = game.Storm(CustomStormId.MagneticMist).transform;
                 Assert.True(game.Plugin.Config.TryGetEntry("Magnetic Mist", "Follow Hours", out ConfigEntry<int> hours));
@@ -169,7 +154,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void HurricaneEyeIsBuiltAndOpensCalm()
         {
-            using (var game = new GameHarness(null, false, Save(("hurricane", 0f, 0f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("hurricane", 0f, 0f))))
             {
                 WanderingStorm hurricane = game.Storm(CustomStormId.Hurricane).Storm;
                 Assert.Same(StormEyeShape.Hurricane, hurricane.GetComponent<StormEye>().Shape);
@@ -185,7 +170,7 @@ namespace BetterStorm.Tests
         public void SelectionRetainsUntilTheBorderAndYieldsToStormsWithin()
         {
             var storms = StormCatalog.Custom.Select(d => (KeyOf(d), -30000f, 0f)).ToArray();
-            using (var game = new GameHarness(null, false, Save(storms)))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(storms)))
             {
                 WanderingStorm Put(CustomStormId id, float x, float z)
                 {

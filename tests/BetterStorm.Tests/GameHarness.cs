@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -87,6 +89,44 @@ namespace BetterStorm.Tests
             string path = Path.Combine(folder, "load.sav");
             File.WriteAllText(path, text);
             Scene.SaveLoad.LoadGame(path);
+        }
+
+        /// <summary>
+        /// A save with the given storms awake at the given places (x, z).
+        /// </summary>
+        internal static string SaveWith(params (string key, float x, float z)[] storms)
+        {
+            string text = "[game]\nday=1\ntime=12\nboat=0,0,0\n[modData]\n";
+            foreach (var (key, x, z) in storms)
+            {
+                text += "BriviLin.BetterStorm." + key + "-awake.v1=1\n" +
+                        string.Format(CultureInfo.InvariantCulture, "BriviLin.BetterStorm.{0}-position.v2={1},0,{2}\n", key, x, z);
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// A save with only the given custom storms awake, at the given places (x, z); every other
+        /// storm, the game's included, asleep.
+        /// </summary>
+        internal static string SaveWithOnly(params (string key, float x, float z)[] awake)
+        {
+            string text = "[game]\nday=1\ntime=12\nboat=0,0,0\n[modData]\n";
+            foreach (StormDefinition definition in StormCatalog.Custom)
+            {
+                string key = definition.SaveKey.Replace("-position.v2", "");
+                var storm = awake.FirstOrDefault(s => "BriviLin.BetterStorm." + s.key == key);
+                text += key + "-awake.v1=" + (storm.key != null ? "1" : "0") + "\n";
+                if (storm.key != null)
+                {
+                    text += string.Format(CultureInfo.InvariantCulture, "{0}={1},0,{2}\n", definition.SaveKey, storm.x, storm.z);
+                }
+            }
+            for (int i = 0; i < 3; i++)
+            {
+                text += "BriviLin.BetterStorm.game-storm-" + i + "-awake.v1=0\n";
+            }
+            return text;
         }
 
         internal string SaveGame()

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -9,17 +8,6 @@ namespace BetterStorm.Tests
 {
     public class LightningTests
     {
-        private static string Save(params (string key, float x, float z)[] storms)
-        {
-            string text = "[game]\nday=1\ntime=12\nboat=0,0,0\n[modData]\n";
-            foreach (var (key, x, z) in storms)
-            {
-                text += "BriviLin.BetterStorm." + key + "-awake.v1=1\n" +
-                        string.Format(CultureInfo.InvariantCulture, "BriviLin.BetterStorm.{0}-position.v2={1},0,{2}\n", key, x, z);
-            }
-            return text;
-        }
-
         private static WanderingStormLightning LightningOf(WanderingStorm storm) => storm.GetComponentInChildren<WanderingStormLightning>();
 
         private static void Strike(WanderingStormLightning lightning)
@@ -32,7 +20,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void StrikeUsesItsStormsProfile()
         {
-            using (var game = new GameHarness(null, false, Save(("dry-thunderstorm", 0f, 0f), ("sandstorm", 0f, 20000f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("dry-thunderstorm", 0f, 0f), ("sandstorm", 0f, 20000f))))
             {
                 WanderingStormLightning dry = LightningOf(game.Storm(CustomStormId.DryThunderstorm).Storm);
                 Light flash = dry.GetComponent<Light>();
@@ -75,7 +63,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void ThunderIsDelayedByDistance()
         {
-            using (var game = new GameHarness(null, false, Save(("dry-thunderstorm", 3000f, 0f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("dry-thunderstorm", 3000f, 0f))))
             {
                 WanderingStormLightning dry = LightningOf(game.Storm(CustomStormId.DryThunderstorm).Storm);
                 Strike(dry);
@@ -100,7 +88,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void PooledThunderOverlapsStopsOnRelocationAndEndsWithTheSession()
         {
-            using (var game = new GameHarness(null, false, Save(("squall-1", 0f, 0f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("squall-1", 0f, 0f))))
             {
                 WanderingStormLightning squall = LightningOf(game.Storm(CustomStormId.Squall1).Storm);
                 Strike(squall);
@@ -127,7 +115,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void HurricaneStrikesFallInItsEyeWall()
         {
-            using (var game = new GameHarness(null, false, Save(("hurricane", 0f, 0f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWith(("hurricane", 0f, 0f))))
             {
                 WanderingStormLightning lightning = LightningOf(game.Storm(CustomStormId.Hurricane).Storm);
                 for (int i = 0; i < 20; i++)

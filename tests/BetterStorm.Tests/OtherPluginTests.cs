@@ -63,7 +63,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void HudShowsAnOffHeadingAndClockInTheMistAndKeepsTheTrueOnes()
         {
-            using (var game = new GameHarness(null, true, WindTests.Save(("magnetic-mist", 0f, 4000f))))
+            using (var game = new GameHarness(null, true, GameHarness.SaveWithOnly(("magnetic-mist", 0f, 4000f))))
             {
                 BaseUnityPlugin hud = Chainloader.PluginInfos[Hud].Instance;
                 var heading = AccessTools.Field(hud.GetType(), "_snapHeadingDeg");
@@ -96,7 +96,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void SuiteCardsAreTurnedInTheMistAndTrueOutside()
         {
-            using (var game = new GameHarness(null, true, WindTests.Save(("magnetic-mist", 0f, 4000f))))
+            using (var game = new GameHarness(null, true, GameHarness.SaveWithOnly(("magnetic-mist", 0f, 4000f))))
             {
                 game.Step(1f);
                 Assert.True(MagneticField.Strength > 0f);
@@ -120,7 +120,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void RealisticSkiesFadeByTheMistsCover()
         {
-            using (var game = new GameHarness(null, true, WindTests.Save(("magnetic-mist", 0f, 5250f))))
+            using (var game = new GameHarness(null, true, GameHarness.SaveWithOnly(("magnetic-mist", 0f, 5250f))))
             {
                 game.Scene.Sun.globalTime = 0f;
                 game.Step(2f);
@@ -139,7 +139,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void GentleSnowFollowsTheOceanColours()
         {
-            using (var game = new GameHarness(new GameSceneOptions { latitude = 40f }, true, WindTests.Save(("gentle-snow", 0f, 500f))))
+            using (var game = new GameHarness(new GameSceneOptions { latitude = 40f }, true, GameHarness.SaveWithOnly(("gentle-snow", 0f, 500f))))
             {
                 game.Step(2f);
                 Assert.Equal(1f, GentleSnowLightPatch.Overcast());
@@ -156,7 +156,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void MistDomeFogReachesDownToCrestsSeaLevel()
         {
-            using (var game = new GameHarness(null, true, WindTests.Save(("magnetic-mist", 0f, 0f))))
+            using (var game = new GameHarness(null, true, GameHarness.SaveWithOnly(("magnetic-mist", 0f, 0f))))
             {
                 foreach (float sea in new[] { 0f, -16f })
                 {

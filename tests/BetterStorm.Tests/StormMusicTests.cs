@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using OggVorbisEncoder;
 using Encoding = System.Text.Encoding;
 using UnityEngine;
@@ -17,7 +16,7 @@ namespace BetterStorm.Tests
             WithSongs(() =>
             {
                 WriteWav("Sandstorm.wav", 1f);
-                using (var game = new GameHarness(save: Save((CustomStormId.Sandstorm, Vector3.zero))))
+                using (var game = new GameHarness(save: GameHarness.SaveWithOnly(("sandstorm", 0f, 0f))))
                 {
                     game.Step(1.5f);
                     Assert.Equal(StormKind.Sandstorm, StormMusic.Playing);
@@ -46,7 +45,7 @@ namespace BetterStorm.Tests
             {
                 WriteWav("Sandstorm.wav", 1f);
                 WriteOgg("HighPressure.ogg", 1f);
-                using (var game = new GameHarness(save: Save((CustomStormId.Sandstorm, Vector3.zero), (CustomStormId.Doldrums, new Vector3(0f, 0f, 20000f)))))
+                using (var game = new GameHarness(save: GameHarness.SaveWithOnly(("sandstorm", 0f, 0f), ("high-pressure", 0f, 20000f))))
                 {
                     game.Step(1.5f);
                     Assert.Equal(StormKind.Sandstorm, StormMusic.Playing);
@@ -75,7 +74,7 @@ namespace BetterStorm.Tests
                 // The .ogg is read before the .wav beside it.
                 File.WriteAllBytes(Path.Combine(StormMusic.MusicFolder, "DryThunderstorm.ogg"), Encoding.ASCII.GetBytes("not a song"));
                 WriteWav("DryThunderstorm.wav", 1f);
-                using (var game = new GameHarness(save: Save((CustomStormId.DryThunderstorm, Vector3.zero), (CustomStormId.Doldrums, new Vector3(0f, 0f, 20000f)))))
+                using (var game = new GameHarness(save: GameHarness.SaveWithOnly(("dry-thunderstorm", 0f, 0f), ("high-pressure", 0f, 20000f))))
                 {
                     game.Step(1.5f);
                     Assert.True(StormMusic.Failed(StormKind.DryThunderstorm));
@@ -99,7 +98,7 @@ namespace BetterStorm.Tests
             WithSongs(() =>
             {
                 WriteWav("Sandstorm.wav", 1f);
-                using (var game = new GameHarness(otherPlugins: true, save: Save((CustomStormId.Sandstorm, Vector3.zero))))
+                using (var game = new GameHarness(otherPlugins: true, save: GameHarness.SaveWithOnly(("sandstorm", 0f, 0f))))
                 {
                     game.Step(1.5f);
                     Drawers.Set("Magnetic Mist Debug", false);
@@ -127,29 +126,6 @@ namespace BetterStorm.Tests
                     Assert.False(StormMusic.Source.isPlaying);
                 }
             });
-        }
-
-        /// <summary>
-        /// A save with every storm dormant but the given ones, each awake at its position.
-        /// </summary>
-        private static string Save(params (CustomStormId id, Vector3 at)[] awake)
-        {
-            var text = new StringBuilder("[game]\nday=1\ntime=12\nboat=0,0,0\n[modData]\n");
-            for (int i = 0; i < 3; i++)
-            {
-                text.Append("BriviLin.BetterStorm.game-storm-" + i + "-awake.v1=0\n");
-            }
-            foreach (StormDefinition storm in StormCatalog.Custom)
-            {
-                bool on = awake.Any(s => s.id == storm.Id);
-                text.Append(StormChance.AwakeKey(storm) + "=" + (on ? "1" : "0") + "\n");
-                if (on)
-                {
-                    Vector3 at = awake.First(s => s.id == storm.Id).at;
-                    text.Append(FormattableString.Invariant($"{storm.SaveKey}={at.x},{at.y},{at.z}\n"));
-                }
-            }
-            return text.ToString();
         }
 
         internal static void WithSongs(Action test)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Reflection.Emit;
 using BepInEx.Bootstrap;
@@ -13,30 +12,6 @@ namespace BetterStorm.Tests
     public class WindTests
     {
         private static readonly AccessTools.FieldRef<Wind, Vector3> GustTarget = AccessTools.FieldRefAccess<Wind, Vector3>("currentGustTarget");
-
-        /// <summary>
-        /// A save with only the given custom storms awake, at the given places (x, z); every other
-        /// storm, the game's included, asleep.
-        /// </summary>
-        internal static string Save(params (string key, float x, float z)[] awake)
-        {
-            string text = "[game]\nday=1\ntime=12\nboat=0,0,0\n[modData]\n";
-            foreach (StormDefinition definition in StormCatalog.Custom)
-            {
-                string key = definition.SaveKey.Replace("-position.v2", "");
-                var storm = awake.FirstOrDefault(s => "BriviLin.BetterStorm." + s.key == key);
-                text += key + "-awake.v1=" + (storm.key != null ? "1" : "0") + "\n";
-                if (storm.key != null)
-                {
-                    text += string.Format(CultureInfo.InvariantCulture, "{0}={1},0,{2}\n", definition.SaveKey, storm.x, storm.z);
-                }
-            }
-            for (int i = 0; i < 3; i++)
-            {
-                text += "BriviLin.BetterStorm.game-storm-" + i + "-awake.v1=0\n";
-            }
-            return text;
-        }
 
         private static Vector3 RollWind(GameHarness game)
         {
@@ -63,7 +38,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void WindRampFollowsTheStormsCoefficient()
         {
-            using (var game = new GameHarness(null, false, Save(("squall-1", 0f, 5000f), ("high-pressure", 0f, -20000f))))
+            using (var game = new GameHarness(null, false, GameHarness.SaveWithOnly(("squall-1", 0f, 5000f), ("high-pressure", 0f, -20000f))))
             {
                 game.Step(1f);
                 Vector3 target = RollWind(game);
@@ -86,7 +61,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void WindCapFollowsTheConfiguratorElseTheFallbackSetting()
         {
-            string save = Save(("squall-1", 0f, 300f));
+            string save = GameHarness.SaveWithOnly(("squall-1", 0f, 300f));
             using (var game = new GameHarness(null, false, save))
             {
                 game.Plugin.FallbackBonusCap.Value = 20f;
@@ -110,7 +85,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void ClimateWindGetsTheSameRampAndCap()
         {
-            using (var game = new GameHarness(null, true, Save(("squall-1", 0f, 5000f))))
+            using (var game = new GameHarness(null, true, GameHarness.SaveWithOnly(("squall-1", 0f, 5000f))))
             {
                 Assert.Contains("Installed Climate custom-wind storm compatibility.", game.Log);
                 Assert.Contains("Patched the storm wind ramp and cap in Climate's SetNewWindTarget.", game.Log);
@@ -150,7 +125,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void GustsFollowTheStormKind()
         {
-            string save = Save(("squall-1", 20000f, 0f), ("gentle-snow", 0f, 20000f), ("high-pressure", 0f, -20000f));
+            string save = GameHarness.SaveWithOnly(("squall-1", 20000f, 0f), ("gentle-snow", 0f, 20000f), ("high-pressure", 0f, -20000f));
             using (var game = new GameHarness(new GameSceneOptions { latitude = 37.5f }, false, save))
             {
                 game.PlayerAt(game.Storm(CustomStormId.Squall1).transform, 1000f, 0f);
@@ -178,7 +153,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void TotemOrbKeepsItsWindInHighPressureAndTheEye()
         {
-            using (var game = new GameHarness(null, true, Save(("hurricane", 20000f, 0f), ("high-pressure", 0f, -20000f))))
+            using (var game = new GameHarness(null, true, GameHarness.SaveWithOnly(("hurricane", 20000f, 0f), ("high-pressure", 0f, -20000f))))
             {
                 Transform eye = game.Storm(CustomStormId.Hurricane).transform;
                 Transform high = game.Storm(CustomStormId.Doldrums).transform;
@@ -240,7 +215,7 @@ namespace BetterStorm.Tests
             Assert.Null(BetterStormPlugin.Instance);
             Assert.Equal(0.5f, StormInfluenceService.GetEffectiveWindLerp(9000f, 2000f, 5500f), 4);
 
-            string save = Save(("hurricane", 0f, -20000f)).Replace("game-storm-0-awake.v1=0", "game-storm-0-awake.v1=1");
+            string save = GameHarness.SaveWithOnly(("hurricane", 0f, -20000f)).Replace("game-storm-0-awake.v1=0", "game-storm-0-awake.v1=1");
             using (var game = new GameHarness(null, false, save))
             {
                 // Past the game storm's edge (2000 + 5000) the game's own ramp would still blow.
