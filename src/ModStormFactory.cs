@@ -44,7 +44,8 @@ namespace BetterStorm
 
         internal static int GameStormIndex(WanderingStorm storm)
         {
-            return storm != null && GameStorms != null ? Array.IndexOf(GameStorms, storm) : -1;
+            WanderingStorm[] storms = GameStorms;
+            return storm != null && storms != null ? Array.IndexOf(storms, storm) : -1;
         }
 
         internal static void Tick()
