@@ -23,11 +23,17 @@ namespace BetterStorm
 
             float peakRain = 0f;
             float baseRain = inside ? BaseRain(influence, out peakRain) : 0f;
-            // Returning false skips the game's rain update, which would set its own rates again.
+            float strength = StormRainRules.GetVisualStrength(baseRain, peakRain);
+            // Returning false skips the game's rain update, which would set its own rates again,
+            // and its rain sound, which is set here from the kind's volume instead.
             if (StormRainRules.ShouldUseStormRain(inside, influence.Kind, baseRain) &&
-                StormRainVisuals.ApplyWeather(influence.Kind, baseRain, StormRainRules.GetVisualStrength(baseRain, peakRain),
-                                              __instance.rain, __instance.outerRain, __instance.splash))
+                StormRainVisuals.ApplyWeather(influence.Kind, baseRain, strength, __instance.rain, __instance.outerRain, __instance.splash))
             {
+                AudioSource sound = __instance.outerRain.GetComponent<AudioSource>();
+                if (sound != null)
+                {
+                    sound.volume = StormRainRules.GetProfile(influence.Kind).RainVolume * strength;
+                }
                 return false;
             }
 

@@ -145,12 +145,13 @@ static class Program
         float compass = Mathf.DeltaAngle(0f, scene.Compass.transform.eulerAngles.y - scene.Player.eulerAngles.y);
         AudioSource music = UnityEngine.Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.name == "Better Storm storm music");
         return string.Format(CultureInfo.InvariantCulture,
-            "[{0,5:0}s] {1:00}:{2:00} lat {3:0.00} | {4} | wind {5:0.0} target {6:0.0} gust {7:0.0} | rain {8:0.00}{9}{10}{11} | fog {12:0.0000} | compass {13:+0;-0;0} | music {14}",
+            "[{0,5:0}s] {1:00}:{2:00} lat {3:0.00} | {4} | wind {5:0.0} target {6:0.0} gust {7:0.0} | rain {8:0.00} sound {15:0.00}{9}{10}{11} | fog {12:0.0000} | compass {13:+0;-0;0} | music {14}",
             time, Mathf.Floor(scene.Sun.globalTime), Mathf.Floor(scene.Sun.globalTime % 1f * 60f), Globe.LatitudeOf(scene.Player.position),
             current, Wind.currentWind.magnitude, target.magnitude, gust.magnitude, GameState.rainIntensity,
             Rate("Better Storm Rain", " storm rain"), Rate("Better Storm Snow", " snow"), Rate("Better Storm Sand", " sand"),
             RenderSettings.fogDensity, compass,
-            music != null && music.clip != null ? music.clip.name + " " + (music.isPlaying ? "playing" : "stopped") + " vol " + music.volume.ToString("0.00", CultureInfo.InvariantCulture) : "none");
+            music != null && music.clip != null ? music.clip.name + " " + (music.isPlaying ? "playing" : "stopped") + " vol " + music.volume.ToString("0.00", CultureInfo.InvariantCulture) : "none",
+            scene.Rain.outerRain.GetComponent<AudioSource>().volume);
     }
 
     static readonly Dictionary<AudioSource, float> waiting = new Dictionary<AudioSource, float>();

@@ -64,6 +64,9 @@ namespace BetterStorm.Tests
                 Assert.InRange(Rate(storm), 0.99f * emission, emission);
                 Assert.Equal(0f, Rate(rain.rain));
                 Assert.Equal(0f, Rate(rain.outerRain));
+                // The game's rain sound, from the kind's volume at the storm rain's full strength.
+                AudioSource sound = rain.outerRain.GetComponent<AudioSource>();
+                Assert.InRange(sound.volume, 0.99f * StormRainRules.GetProfile(kind).RainVolume, StormRainRules.GetProfile(kind).RainVolume);
                 // The game's 1000 splashes grown by the squall's share of drops (25000 / 7000).
                 Assert.Equal(3572, rain.splash.main.maxParticles);
 
@@ -73,6 +76,7 @@ namespace BetterStorm.Tests
                 Assert.Equal(0.2f * 2000f, Rate(rain.rain), 3);
                 Assert.Equal(0.2f * 3000f, Rate(rain.outerRain), 3);
                 Assert.Equal(1000, rain.splash.main.maxParticles);
+                Assert.Equal(0.2f, sound.volume, 3);
                 Assert.Empty(game.Errors);
             }
         }
