@@ -10,7 +10,7 @@ namespace BetterStorm
         /// </summary>
         internal static bool ShouldSuppressFog()
         {
-            return StormInfluenceService.TryGetCurrent(out StormInfluence influence) && influence.Kind == StormKind.DryThunderstorm;
+            return GameState.playing && StormInfluenceService.TryGetCurrent(out StormInfluence influence) && influence.Kind == StormKind.DryThunderstorm;
         }
     }
 
@@ -28,7 +28,7 @@ namespace BetterStorm
         internal static void ApplyFogParticleColor(FogEffectController controller)
         {
             ParticleSystem fog = controller.fogParticles;
-            if (fog == null || !StormInfluenceService.TryGetCurrent(out StormInfluence influence) || !influence.IsSandstorm)
+            if (fog == null || !GameState.playing || !StormInfluenceService.TryGetCurrent(out StormInfluence influence) || !influence.IsSandstorm)
             {
                 return;
             }

@@ -17,6 +17,12 @@ namespace BetterStorm
         [HarmonyPrefix]
         private static bool Prefix(Rain __instance)
         {
+            // Outside play the game's rain is left to the game, and nothing is built again.
+            if (!GameState.playing)
+            {
+                return true;
+            }
+
             bool inside = StormInfluenceService.TryGetCurrent(out StormInfluence influence);
             GentleSnowVisuals.Apply(inside, influence, __instance.outerRain);
             SandstormDirt.Apply(inside, influence, __instance.outerRain);

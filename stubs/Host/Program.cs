@@ -26,7 +26,8 @@ static class Program
   --plugins          also load the stand-ins of the other plugins (Climate, wind configurator, Wind Totem,
                      Mariners HUD, navigation suite, Realistic Skies, Alternative Ocean Color, Crest,
                      Configuration Manager)
-  --draw-settings    draw the settings' custom drawers once (Configuration Manager stand-in) and print them";
+  --draw-settings    draw the settings' custom drawers once (Configuration Manager stand-in) and print them
+  --menu-at S        go back to the game's main menu S seconds into the run (the session ends; frames go on)";
 
     static int Main(string[] args)
     {
@@ -34,6 +35,7 @@ static class Program
         Vector3 start = Vector3.zero;
         string load = null, save = null;
         bool plugins = false, draw = false;
+        float menuAt = float.MaxValue;
         try
         {
             for (int i = 0; i < args.Length; i++)
@@ -55,6 +57,7 @@ static class Program
                     case "--save": save = args[++i]; break;
                     case "--plugins": plugins = true; break;
                     case "--draw-settings": draw = true; plugins = true; break;
+                    case "--menu-at": menuAt = Number(args[++i]); break;
                     default: Console.WriteLine(Usage); return args[i] == "--help" ? 0 : 2;
                 }
             }
@@ -85,6 +88,11 @@ static class Program
         float next = 0f;
         for (float time = 0f; time <= seconds; time += step)
         {
+            if (time >= menuAt && GameState.playing)
+            {
+                GameState.playing = false;
+                Say(time, "back to the main menu");
+            }
             scene.Player.position += heading * speed * step;
             scene.Player.rotation = Quaternion.Euler(0f, course, 0f);
             EngineLoop.Step(step);
@@ -111,6 +119,8 @@ static class Program
     }
 
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+    static void Say(float time, string text) => Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[{0,5:0}s] {1}", time, text));
 
     static void DrawSettings()
     {

@@ -111,8 +111,8 @@ namespace BetterStorm.Tests
             StormMusicTests.WithSongs(() =>
             {
                 StormMusicTests.WriteWav("MagneticMist.wav", 1f);
-                using (var game = new GameHarness(save: Save("BriviLin.BetterStorm.magnetic-mist-awake.v1=1",
-                    "BriviLin.BetterStorm.magnetic-mist-position.v2=0,0,0", Following)))
+                using (var game = new GameHarness(new GameSceneOptions { latitude = 40f }, save: GameHarness.SaveWithOnly(("magnetic-mist", 0f, 0f),
+                    ("squall-1", -30000f, 0f), ("gentle-snow", 0f, 30000f), ("sandstorm", 30000f, 0f)) + Following))
                 {
                     Light sun = game.Scene.Sun.GetComponent<Light>();
                     Light moon = game.Scene.Moon.moonlightWorld;
@@ -130,6 +130,19 @@ namespace BetterStorm.Tests
                     Assert.False(MagneticMistFollow.IsFollowing);
                     Assert.Null(StormMusic.Source);
                     Assert.Null(GameObject.Find("Better Storm storm music"));
+
+                    // Out of play the game's rain and fog are the game's, in each storm.
+                    game.Scene.Player.position = new Vector3(-30000f, 0f, 0f);
+                    game.Step(1f);
+                    Assert.Null(GameObject.Find("Better Storm Rain"));
+                    game.Scene.Player.position = new Vector3(0f, 0f, 30000f);
+                    game.Step(1f);
+                    Assert.Null(GameObject.Find("Better Storm Snow"));
+                    game.Scene.Player.position = new Vector3(30000f, 0f, 0f);
+                    game.Step(1f);
+                    FogEffectController fog = FogEffectController.instance;
+                    Assert.Equal(Color.Lerp(fog.noFogColor, RenderSettings.fogColor, fog.currentFogFromRegion), fog.fogParticles.main.startColor.color);
+                    Assert.Null(GameObject.Find("Better Storm Sand"));
                 }
             });
         }
