@@ -27,7 +27,11 @@ static class Program
                      Mariners HUD, navigation suite, Realistic Skies, Alternative Ocean Color, Crest,
                      Configuration Manager)
   --draw-settings    draw the settings' custom drawers once (Configuration Manager stand-in) and print them
-  --menu-at S        go back to the game's main menu S seconds into the run (the session ends; frames go on)";
+  --menu-at S        go back to the game's main menu S seconds into the run (the session ends; frames go on)
+  --orb FROM,TO,W    with --plugins: raise the Wind Totem's orb from FROM to TO seconds, holding a wind of W m/s
+                     along the course
+  --totem FROM,TO,A  use the game's storm totem from FROM to TO seconds at attraction A (above 0 pushes storms
+                     away, below 0 pulls them)";
 
     static int Main(string[] args)
     {
@@ -36,6 +40,7 @@ static class Program
         string load = null, save = null;
         bool plugins = false, draw = false;
         float menuAt = float.MaxValue;
+        float[] orb = null, totem = null;
         try
         {
             for (int i = 0; i < args.Length; i++)
@@ -58,6 +63,8 @@ static class Program
                     case "--plugins": plugins = true; break;
                     case "--draw-settings": draw = true; plugins = true; break;
                     case "--menu-at": menuAt = Number(args[++i]); break;
+                    case "--orb": orb = Numbers(args[++i]); break;
+                    case "--totem": totem = Numbers(args[++i]); break;
                     default: Console.WriteLine(Usage); return args[i] == "--help" ? 0 : 2;
                 }
             }
@@ -86,12 +93,35 @@ static class Program
         }
         Vector3 heading = Quaternion.Euler(0f, course, 0f) * Vector3.forward;
         float next = 0f;
+        GameObject orbObject = null;
         for (float time = 0f; time <= seconds; time += step)
         {
             if (time >= menuAt && GameState.playing)
             {
                 GameState.playing = false;
                 Say(time, "back to the main menu");
+            }
+            if (totem != null)
+            {
+                WeatherStorms.totemAttraction = time >= totem[0] && time < totem[1] ? totem[2] : 0f;
+            }
+            if (orb != null && plugins && (time >= orb[0] && time < orb[1]) != (orbObject != null))
+            {
+                // The orb holds its wind while it exists; lowering it destroys it and releases the wind.
+                Type hold = Type.GetType("WindTotem.WindHold, StandInPlugins", true);
+                if (orbObject == null)
+                {
+                    orbObject = new GameObject("Wind Totem Orb");
+                    hold.GetMethod("Hold").Invoke(null, new object[] { orbObject, heading * orb[2] });
+                    Say(time, "Wind Totem orb raised");
+                }
+                else
+                {
+                    UnityEngine.Object.Destroy(orbObject);
+                    orbObject = null;
+                    hold.GetMethod("Release").Invoke(null, null);
+                    Say(time, "Wind Totem orb lowered");
+                }
             }
             scene.Player.position += heading * speed * step;
             scene.Player.rotation = Quaternion.Euler(0f, course, 0f);
@@ -121,6 +151,12 @@ static class Program
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
     static void Say(float time, string text) => Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[{0,5:0}s] {1}", time, text));
+
+    static float[] Numbers(string text)
+    {
+        float[] numbers = text.Split(',').Select(Number).ToArray();
+        return numbers.Length == 3 ? numbers : throw new FormatException();
+    }
 
     static void DrawSettings()
     {
