@@ -224,7 +224,7 @@ namespace BetterStorm
             {
                 // A first landing like the game's, in a random direction.
                 float angle = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                Place(player.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * BetterStormPlugin.ResetLandDistance(range));
+                Place(Allowed(player.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * BetterStormPlugin.ResetLandDistance(range), player, range));
             }
 
             if (Definition.Kind == StormKind.MagneticMist)
@@ -241,15 +241,23 @@ namespace BetterStorm
             if (offset.magnitude > range)
             {
                 // The game's landing: past the player along the line from the storm.
-                Vector3 landing = transform.position + offset * VanillaStormRelocationPatch.GetJumpFactor(offset, Storm);
-                if (!LatitudeAllowed(landing))
-                {
-                    landing.x = player.position.x;
-                    landing.z = player.position.z + ToLimit(player.position);
-                }
-                Place(landing);
+                Place(Allowed(transform.position + offset * VanillaStormRelocationPatch.GetJumpFactor(offset, Storm), player, range));
                 Relocated();
             }
+        }
+
+        /// <summary>
+        /// A landing on the wrong side of the kind's latitude goes north or south of the player
+        /// instead, at the game's landing distance or at the limit, whichever is farther.
+        /// </summary>
+        private Vector3 Allowed(Vector3 landing, Transform player, float range)
+        {
+            if (!LatitudeAllowed(landing))
+            {
+                landing.x = player.position.x;
+                landing.z = player.position.z + ToLimit(player.position, BetterStormPlugin.ResetLandDistance(range));
+            }
+            return landing;
         }
 
         /// <summary>
@@ -263,9 +271,11 @@ namespace BetterStorm
             bool park = Definition.Kind == StormKind.GentleSnow
                 ? GentleSnowRules.ShouldPark(latitude, GentleSnowRules.MinimumLatitude, range)
                 : Definition.Kind == StormKind.Doldrums && DoldrumsRules.ShouldPark(latitude, DoldrumsRules.MaximumLatitude, range);
-            if (park && !parked)
+            Vector3 spot = new Vector3(player.x, transform.position.y, player.z + ToLimit(player));
+            // A storm loaded at its spot (to float rounding) is parked already and keeps its saved state.
+            if (park && !parked && Vector3.Distance(spot, transform.position) > 1f)
             {
-                Place(new Vector3(player.x, transform.position.y, player.z + ToLimit(player)));
+                Place(spot);
                 Relocated();
             }
             parked = park;
@@ -287,15 +297,15 @@ namespace BetterStorm
         }
 
         /// <summary>
-        /// The northward distance from the player to the kind's parking latitude: positive for
-        /// Gentle Snow, negative for High Pressure.
+        /// The northward distance from the player to the kind's parking latitude, or atLeast if that
+        /// is farther: positive for Gentle Snow, negative for High Pressure.
         /// </summary>
-        private float ToLimit(Vector3 player)
+        private float ToLimit(Vector3 player, float atLeast = 0f)
         {
             float latitude = Globe.LatitudeOf(player);
             return Definition.Kind == StormKind.GentleSnow
-                ? GentleSnowRules.GetMinimumDistanceToLatitude(latitude, GentleSnowRules.GetParkingLatitude(GentleSnowRules.MinimumLatitude))
-                : -DoldrumsRules.GetMinimumDistanceToLatitude(latitude, DoldrumsRules.GetParkingLatitude(DoldrumsRules.MaximumLatitude));
+                ? Mathf.Max(atLeast, GentleSnowRules.GetMinimumDistanceToLatitude(latitude, GentleSnowRules.GetParkingLatitude(GentleSnowRules.MinimumLatitude)))
+                : -Mathf.Max(atLeast, DoldrumsRules.GetMinimumDistanceToLatitude(latitude, DoldrumsRules.GetParkingLatitude(DoldrumsRules.MaximumLatitude)));
         }
 
         internal void Place(Vector3 position)

@@ -72,6 +72,9 @@ namespace BetterStorm.Tests
                 game.Step(0.5f);
                 Assert.Equal(new Vector3(30000f, 0f, 40000f) * (1f + 33000f / 50000f), squall.position);
                 Assert.Contains(game.Log, line => line.StartsWith("Storm chance: Squall 1 rolled"));
+                // Past the player both would land on the wrong sides of their latitudes; they land on the right ones, the landing distance off.
+                Assert.Equal(new Vector3(30000f, 0f, 40000f + 33000f), snow.position);
+                Assert.Equal(new Vector3(30000f, 0f, 40000f - 33000f), high.position);
 
                 // Latitude 50 is more than the range north of High Pressure's 37.
                 game.Scene.Player.position = new Vector3(0f, 0f, 180000f);
@@ -85,6 +88,12 @@ namespace BetterStorm.Tests
                 game.Step(0.5f);
                 Assert.Equal(from + new Vector3(0f, 0f, 35000f + 22500f), squall.position);
                 Assert.Empty(game.Errors);
+            }
+            // A first landing keeps to its side too: from latitude 34 every direction is south of 38, and the limit is the farther.
+            using (var game = new GameHarness(new GameSceneOptions { latitude = 34f }))
+            {
+                game.Step(0.5f);
+                Assert.Equal(new Vector3(0f, 0f, (GentleSnowRules.GetParkingLatitude(GentleSnowRules.MinimumLatitude) - 34f) * 9000f), game.Storm(CustomStormId.GentleSnow).transform.position);
             }
         }
 
