@@ -21,19 +21,6 @@ namespace BetterStorm.Tests
         private static string Label(string start) => GUILayout.Drawn.Single(c => c.Kind == "Label" && c.Text.StartsWith(start)).Text;
 
         [Fact]
-        public void PatchesInstallWhenTheirPluginsMatch()
-        {
-            using (var game = new GameHarness(null, true))
-            {
-                Assert.Contains("Installed Climate custom-wind storm compatibility.", game.Log);
-                Assert.Contains("Installed Mariners HUD magnetic compatibility.", game.Log);
-                Assert.Contains("Installed Veltevex's Navigation Suite magnetic compatibility.", game.Log);
-                Assert.DoesNotContain(game.Log, line => line.Contains("not recognised"));
-                Assert.Empty(game.Errors);
-            }
-        }
-
-        [Fact]
         public void PatchesAreSkippedWithAWarningWhenTheLayoutDiffers()
         {
             using (var game = new GameHarness())

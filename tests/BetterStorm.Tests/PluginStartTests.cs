@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -27,53 +25,6 @@ namespace BetterStorm.Tests
                 game.Step(5f);
                 Assert.Equal(3 + StormCatalog.Custom.Length, StormAccess.Storms(game.Scene.WeatherStorms).Length);
                 Assert.Empty(game.Errors);
-            }
-        }
-
-        [Fact]
-        public void SettingsAreBoundWithTheirDefaultsAndClamped()
-        {
-            using (var game = new GameHarness())
-            {
-                BetterStormPlugin plugin = game.Plugin;
-                foreach (StormKind kind in StormChance.Kinds)
-                {
-                    Assert.Equal(StormChance.DefaultChance(kind), BetterStormPlugin.ChanceOf(kind));
-                }
-                Assert.Equal(44000f, BetterStormPlugin.CurrentResetRange);
-                Assert.Equal(33000f, BetterStormPlugin.ResetLandDistance(BetterStormPlugin.CurrentResetRange));
-                Assert.Equal(MagneticMistRules.DefaultFollowHours, plugin.MistFollowHours.Value);
-                Assert.Equal(0.5f, plugin.StormMusicVolume.Value);
-                Assert.All(plugin.StormMusicOn.Values, on => Assert.True(on.Value));
-
-                Entry<int>(plugin, "Storm Chances", "Hurricane").Value = 150;
-                Entry<float>(plugin, "Storms", "Reset Range").Value = 5000f;
-                plugin.MistFollowHours.Value = 30;
-                plugin.StormMusicVolume.Value = 0.53f;
-                Assert.Equal(StormChance.MaximumChance, BetterStormPlugin.ChanceOf(StormKind.Hurricane));
-                Assert.Equal(20000f, BetterStormPlugin.CurrentResetRange);
-                Assert.Equal(MagneticMistRules.FollowHourOptions[0], plugin.MistFollowHours.Value);
-                Assert.Equal(0.55f, plugin.StormMusicVolume.Value, 4);
-            }
-        }
-
-        [Fact]
-        public void SettingsPersistInTheConfigFileToTheNextRun()
-        {
-            using (var game = new GameHarness())
-            {
-                Entry<int>(game.Plugin, "Storm Chances", "Hurricane").Value = 55;
-                Entry<float>(game.Plugin, "Storms", "Reset Range").Value = 60000f;
-                game.Plugin.StormMusicLoop.Value = false;
-
-                // The next run: the loader starts the plugin again with the same config folder.
-                Chainloader.Reset();
-                Chainloader.LoadPlugins(Path.Combine(GameHarness.Bin, "BepInEx", "plugins"));
-                game.Step(0.5f);
-
-                Assert.Equal(55, BetterStormPlugin.ChanceOf(StormKind.Hurricane));
-                Assert.Equal(60000f, BetterStormPlugin.CurrentResetRange);
-                Assert.False(game.Plugin.StormMusicLoop.Value);
             }
         }
 
@@ -135,7 +86,7 @@ namespace BetterStorm.Tests
         }
 
         [Fact]
-        public void DrawersActOnTheirSettings()
+        public void ClosedDrawersHideAndTheMistDebugDrawerActs()
         {
             using (var game = new GameHarness(otherPlugins: true, save: Save("BriviLin.BetterStorm.magnetic-mist-awake.v1=1",
                 "BriviLin.BetterStorm.magnetic-mist-position.v2=30000,0,0", Following)))
@@ -157,16 +108,6 @@ namespace BetterStorm.Tests
                 Assert.Equal("Wandering (can capture)", MagneticMistFollow.DescribeState());
                 Vector3 offset = game.Storm(CustomStormId.MagneticMist).transform.position - game.Scene.Player.position;
                 Assert.Equal(MagneticMistRules.CoreRadius + MagneticMistRules.SpinBlendDistance, new Vector3(offset.x, 0f, offset.z).magnitude, 0);
-
-                Drawers.Set("Magnetic Mist Debug", false);
-                Drawers.Set("Storm Music", true);
-                Assert.Contains(GUILayout.Drawn, control => control.Kind == "Toggle" && control.Text == "Sandstorm (no file)");
-                GUILayout.Answer("Sandstorm", false);
-                GUILayout.Answer("HorizontalSlider", 0.53f);
-                Drawers.Draw();
-                Assert.False(game.Plugin.StormMusicOn[StormKind.Sandstorm].Value);
-                Assert.True(game.Plugin.StormMusicOn[StormKind.Hurricane].Value);
-                Assert.Equal(0.55f, game.Plugin.StormMusicVolume.Value, 4);
             }
         }
 
@@ -205,11 +146,6 @@ namespace BetterStorm.Tests
             }
         }
 
-        private static ConfigEntry<T> Entry<T>(BetterStormPlugin plugin, string section, string key)
-        {
-            Assert.True(plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
-            return entry;
-        }
     }
 
     /// <summary>

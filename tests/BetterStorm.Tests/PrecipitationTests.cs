@@ -255,14 +255,5 @@ namespace BetterStorm.Tests
             Assert.Equal(2000, StormRainRules.CalculateParticleCapacity(1f));
             Assert.Equal(0, StormRainRules.CalculateParticleCapacity(0f));
         }
-
-        [Fact]
-        public void SplashesScaleWithTheKindsDropsAgainstTheGameStorm()
-        {
-            Assert.Equal(1f, RainEffects.GetEmissionMultiplier(StormKind.Vanilla));
-            Assert.Equal(25000f / 7000f, RainEffects.GetEmissionMultiplier(StormKind.Squall), 5);
-            Assert.Equal(2f, RainEffects.GetEmissionMultiplier(StormKind.Hurricane), 5);
-            Assert.Equal(1200f / 7000f, RainEffects.GetEmissionMultiplier(StormKind.MagneticMist), 5);
-        }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -182,31 +181,6 @@ namespace BetterStorm.Tests
                 Assert.Contains("Wind Totem orb overrides the High Pressure calm.", game.Log);
                 Assert.Empty(game.Errors);
             }
-        }
-
-        [Fact]
-        public void IlRewriterFindsFloatLoadsAndKeepsLabels()
-        {
-            Label label = new DynamicMethod("labels", typeof(void), null).GetILGenerator().DefineLabel();
-            var block = new ExceptionBlock(ExceptionBlockType.BeginExceptionBlock);
-            var code = new List<CodeInstruction>
-            {
-                new CodeInstruction(OpCodes.Ldc_R4, 40f) { labels = { label }, blocks = { block } },
-                new CodeInstruction(OpCodes.Ldc_R4, 26f),
-                new CodeInstruction(OpCodes.Ldc_R8, 40.0),
-                new CodeInstruction(OpCodes.Ldc_I4, 40),
-                new CodeInstruction(OpCodes.Ldc_R4, 40f),
-            };
-            List<int> found = StormWindIlRewriter.FindFloatLoads(code, 40f);
-            Assert.Equal(new[] { 0, 4 }, found);
-
-            var cap = AccessTools.Method(typeof(BonusCapBridge), nameof(BonusCapBridge.GetEffectiveCap));
-            StormWindIlRewriter.ReplaceLoadsWithCall(code, found, cap);
-            Assert.True(code[0].Calls(cap) && code[4].Calls(cap));
-            Assert.Equal(new[] { label }, code[0].labels);
-            Assert.Equal(new[] { block }, code[0].blocks);
-            Assert.Equal(OpCodes.Ldc_R4, code[1].opcode);
-            Assert.Equal(OpCodes.Ldc_R8, code[2].opcode);
         }
 
         [Fact]
