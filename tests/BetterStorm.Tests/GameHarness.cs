@@ -106,8 +106,8 @@ namespace BetterStorm.Tests
         }
 
         /// <summary>
-        /// A save with only the given custom storms awake, at the given places (x, z); every other
-        /// storm, the game's included, asleep.
+        /// A save with only the given storms awake: custom storms at the given places (x, z), a game
+        /// storm ("game-storm-0") where the game put it; every other storm asleep.
         /// </summary>
         internal static string SaveWithOnly(params (string key, float x, float z)[] awake)
         {
@@ -124,7 +124,7 @@ namespace BetterStorm.Tests
             }
             for (int i = 0; i < 3; i++)
             {
-                text += "BriviLin.BetterStorm.game-storm-" + i + "-awake.v1=0\n";
+                text += "BriviLin.BetterStorm.game-storm-" + i + "-awake.v1=" + (awake.Any(s => s.key == "game-storm-" + i) ? "1" : "0") + "\n";
             }
             return text;
         }

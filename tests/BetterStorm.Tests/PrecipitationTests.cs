@@ -1,5 +1,3 @@
-using System;
-using System.Text;
 using UnityEngine;
 using Xunit;
 
@@ -7,29 +5,6 @@ namespace BetterStorm.Tests
 {
     public class PrecipitationTests
     {
-        private static readonly string[] CustomKeys =
-        {
-            "squall-1", "squall-2", "squall-3", "hurricane", "dry-thunderstorm", "sandstorm", "gentle-snow", "high-pressure", "magnetic-mist"
-        };
-
-        /// <summary>
-        /// A save with every custom storm asleep but the given ones, each awake at its (x, z).
-        /// </summary>
-        private static string Save(params (string key, int x, int z)[] awake)
-        {
-            var text = new StringBuilder("[game]\n[modData]\n");
-            foreach (string key in CustomKeys)
-            {
-                int i = Array.FindIndex(awake, storm => storm.key == key);
-                text.Append($"BriviLin.BetterStorm.{key}-awake.v1={(i >= 0 ? 1 : 0)}\n");
-                if (i >= 0)
-                {
-                    text.Append($"BriviLin.BetterStorm.{key}-position.v2={awake[i].x},0,{awake[i].z}\n");
-                }
-            }
-            return text.ToString();
-        }
-
         private static ParticleSystem Find(string name) => GameObject.Find(name).GetComponent<ParticleSystem>();
 
         private static float Rate(ParticleSystem particles) => particles.emission.rateOverTime.constant;
@@ -47,7 +22,7 @@ namespace BetterStorm.Tests
 
         private static void StormRainComesAndGoes(string key, float offset, StormKind kind, float seconds)
         {
-            using (var game = new GameHarness(save: key == null ? Save() : Save((key, 0, 0))))
+            using (var game = new GameHarness(save: GameHarness.SaveWithOnly((key ?? "game-storm-0", 0f, 0f))))
             {
                 // A drizzle in clear weather, so the game's own rain falls before and after the storm.
                 game.Scene.Region.clearWeather.rain = 0.2f;
@@ -80,7 +55,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void SnowAndSandFallInTheirStormsAndStopOutside()
         {
-            using (var game = new GameHarness(new GameSceneOptions { latitude = 40f }, save: Save(("gentle-snow", 0, 0), ("sandstorm", -25000, -10000))))
+            using (var game = new GameHarness(new GameSceneOptions { latitude = 40f }, save: GameHarness.SaveWithOnly(("gentle-snow", 0f, 0f), ("sandstorm", -25000f, -10000f))))
             {
                 // Halfway into Gentle Snow's snowy core (4500 to 3160).
                 game.Scene.Player.position = new Vector3(3830f, 0f, 0f);
@@ -111,7 +86,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void DropsInsideTheBoatAreRemoved()
         {
-            using (var game = new GameHarness(save: Save(("squall-1", 0, 0))))
+            using (var game = new GameHarness(save: GameHarness.SaveWithOnly(("squall-1", 0f, 0f))))
             {
                 game.Step(1f);
                 ParticleSystem rain = Find("Better Storm Rain");
@@ -139,7 +114,7 @@ namespace BetterStorm.Tests
         [Fact]
         public void FogIsHiddenInADryThunderstormAndTintedInASandstorm()
         {
-            using (var game = new GameHarness(save: Save(("dry-thunderstorm", 0, 0), ("sandstorm", -25000, -10000))))
+            using (var game = new GameHarness(save: GameHarness.SaveWithOnly(("dry-thunderstorm", 0f, 0f), ("sandstorm", -25000f, -10000f))))
             {
                 FogEffectController fog = game.Scene.FogEffect;
                 game.Scene.Player.position = new Vector3(1000f, 0f, 0f);
@@ -171,7 +146,7 @@ namespace BetterStorm.Tests
         public void CloudsAndFogChangeInHighPressureTheEyeTheMistAndGentleSnow()
         {
             var options = new GameSceneOptions { latitude = 37.5f };
-            string save = Save(("high-pressure", 0, -12000), ("hurricane", 16000, -4000), ("magnetic-mist", -16000, -4000), ("gentle-snow", 0, 10000));
+            string save = GameHarness.SaveWithOnly(("high-pressure", 0f, -12000f), ("hurricane", 16000f, -4000f), ("magnetic-mist", -16000f, -4000f), ("gentle-snow", 0f, 10000f));
             using (var game = new GameHarness(options, save: save))
             {
                 Weather weather = game.Scene.Weather;

@@ -189,7 +189,7 @@ namespace BetterStorm.Tests
             Assert.Null(BetterStormPlugin.Instance);
             Assert.Equal(0.5f, StormInfluenceService.GetEffectiveWindLerp(9000f, 2000f, 5500f), 4);
 
-            string save = GameHarness.SaveWithOnly(("hurricane", 0f, -20000f)).Replace("game-storm-0-awake.v1=0", "game-storm-0-awake.v1=1");
+            string save = GameHarness.SaveWithOnly(("hurricane", 0f, -20000f), ("game-storm-0", 0f, 0f));
             using (var game = new GameHarness(null, false, save))
             {
                 // Past the game storm's edge (2000 + 5000) the game's own ramp would still blow.
