@@ -242,6 +242,42 @@ namespace BetterStorm.Tests
         }
 
         [Fact]
+        public void GameStormMovesOnPastTheResetRangeAndLandsAtThreeQuartersOfIt()
+        {
+            using (var game = new GameHarness())
+            {
+                Assert.True(game.Plugin.Config.TryGetEntry("Storms", "Reset Range", out ConfigEntry<float> range));
+                range.Value = 30000f;
+                Transform storm = game.Scene.Storms[0].transform;
+                // Within the game's own 44000.
+                game.PlayerAt(storm, 0f, 35000f);
+                game.Step(0.5f);
+                Assert.Equal(game.Scene.Player.position.z + 22500f, storm.position.z, 1f);
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
+        public void GameStormsTakeAndGiveBackTheCloudFormationWithItsSetting()
+        {
+            using (var game = new GameHarness())
+            {
+                WanderingStorm[] storms = game.Scene.Storms;
+                Assert.All(storms, storm => Assert.Equal(36, storm.GetComponentsInChildren<StormEyePart>().Length));
+                game.Plugin.GameStormFormation.Value = false;
+                game.Step(0.5f);
+                Assert.All(storms, storm => Assert.Empty(storm.GetComponentsInChildren<StormEyePart>()));
+                // The game's own cloud size is back.
+                Assert.All(storms, storm => Assert.Equal(3000f, StormAccess.BottomParticles(storm).main.startSize.constantMax));
+
+                game.Plugin.GameStormFormation.Value = true;
+                game.Step(0.5f);
+                Assert.All(storms, storm => Assert.Equal(36, storm.GetComponentsInChildren<StormEyePart>().Length));
+                Assert.Empty(game.Errors);
+            }
+        }
+
+        [Fact]
         public void LatitudeRulesParkOnlyBeyondTheRange()
         {
             // Gentle Snow parks at 38.05: 44000 units (4.89 degrees) south of it is the edge.
