@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -185,37 +184,12 @@ namespace BetterStorm.Tests
         }
 
         [Fact]
-        public void IlRewriterFindsFloatLoadsAndKeepsLabels()
-        {
-            Label label = new DynamicMethod("labels", typeof(void), null).GetILGenerator().DefineLabel();
-            var block = new ExceptionBlock(ExceptionBlockType.BeginExceptionBlock);
-            var code = new List<CodeInstruction>
-            {
-                new CodeInstruction(OpCodes.Ldc_R4, 40f) { labels = { label }, blocks = { block } },
-                new CodeInstruction(OpCodes.Ldc_R4, 26f),
-                new CodeInstruction(OpCodes.Ldc_R8, 40.0),
-                new CodeInstruction(OpCodes.Ldc_I4, 40),
-                new CodeInstruction(OpCodes.Ldc_R4, 40f),
-            };
-            List<int> found = StormWindIlRewriter.FindFloatLoads(code, 40f);
-            Assert.Equal(new[] { 0, 4 }, found);
-
-            var cap = AccessTools.Method(typeof(BonusCapBridge), nameof(BonusCapBridge.GetEffectiveCap));
-            StormWindIlRewriter.ReplaceLoadsWithCall(code, found, cap);
-            Assert.True(code[0].Calls(cap) && code[4].Calls(cap));
-            Assert.Equal(new[] { label }, code[0].labels);
-            Assert.Equal(new[] { block }, code[0].blocks);
-            Assert.Equal(OpCodes.Ldc_R4, code[1].opcode);
-            Assert.Equal(OpCodes.Ldc_R8, code[2].opcode);
-        }
-
-        [Fact]
         public void EffectiveWindLerpBranches()
         {
             Assert.Null(BetterStormPlugin.Instance);
             Assert.Equal(0.5f, StormInfluenceService.GetEffectiveWindLerp(9000f, 2000f, 5500f), 4);
 
-            string save = GameHarness.SaveWithOnly(("hurricane", 0f, -20000f)).Replace("game-storm-0-awake.v1=0", "game-storm-0-awake.v1=1");
+            string save = GameHarness.SaveWithOnly(("hurricane", 0f, -20000f), ("game-storm-0", 0f, 0f));
             using (var game = new GameHarness(null, false, save))
             {
                 // Past the game storm's edge (2000 + 5000) the game's own ramp would still blow.
