@@ -7,8 +7,6 @@ namespace UnityEngine;
 
 public enum AudioDataLoadState
 {
-    Unloaded = 0,
-    Loading = 1,
     Loaded = 2,
     Failed = 3
 }
@@ -16,16 +14,13 @@ public enum AudioDataLoadState
 public enum AudioType
 {
     UNKNOWN = 0,
-    MPEG = 13,
     OGGVORBIS = 14,
     WAV = 20
 }
 
 public enum AudioRolloffMode
 {
-    Logarithmic = 0,
-    Linear = 1,
-    Custom = 2
+    Linear = 1
 }
 
 public sealed class AudioClip : Object
@@ -42,8 +37,6 @@ public sealed class AudioClip : Object
 
     public float length => rate > 0 && channelCount > 0 ? (float)samples / rate : 0f;
     public int samples => channelCount > 0 ? data.Length / channelCount : 0;
-    public int channels => channelCount;
-    public int frequency => rate;
     public AudioDataLoadState loadState => failed ? AudioDataLoadState.Failed : AudioDataLoadState.Loaded;
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -75,32 +68,16 @@ public sealed class AudioClip : Object
         }
         return true;
     }
-
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        if (offsetSamples < 0 || offsetSamples >= samples)
-        {
-            return false;
-        }
-        int start = offsetSamples * channelCount;
-        for (int i = 0; i < data.Length; i++)
-        {
-            data[i] = this.data[(start + i) % this.data.Length];
-        }
-        return true;
-    }
 }
 
 public sealed class AudioListener : Behaviour
 {
     public static bool pause { get; set; }
-    public static float volume { get; set; } = 1f;
 
-    // For the frame loop's reset between tests: these statics would otherwise outlive a test.
+    // For the frame loop's reset between tests: this static would otherwise outlive a test.
     internal static void ResetAll()
     {
         pause = false;
-        volume = 1f;
     }
 }
 
@@ -110,7 +87,6 @@ public sealed class AudioSource : Behaviour
 
     // Playback is not cloned: a copy starts silent, as in Unity.
     [NonSerialized] bool playing;
-    [NonSerialized] bool paused;
     [NonSerialized] float delay;
 
     public AudioClip clip { get; set; }
@@ -125,10 +101,9 @@ public sealed class AudioSource : Behaviour
     public AudioRolloffMode rolloffMode { get; set; }
     public float dopplerLevel { get; set; } = 1f;
     public int priority { get; set; } = 128;
-    public bool mute { get; set; }
 
     // True during a PlayDelayed wait too, as in Unity.
-    public bool isPlaying => playing && !paused;
+    public bool isPlaying => playing;
 
     // Unity refuses to play a disabled source.
     public void Play()
@@ -150,19 +125,8 @@ public sealed class AudioSource : Behaviour
     public void Stop()
     {
         playing = false;
-        paused = false;
         delay = 0f;
         time = 0f;
-    }
-
-    public void Pause()
-    {
-        paused = playing;
-    }
-
-    public void UnPause()
-    {
-        paused = false;
     }
 
     internal static void AdvanceAll(float unscaledDeltaTime)
@@ -190,7 +154,6 @@ public sealed class AudioSource : Behaviour
             time = 0f;
         }
         playing = true;
-        paused = false;
         delay = startDelay;
         if (!playingSources.Contains(this))
         {
@@ -200,10 +163,6 @@ public sealed class AudioSource : Behaviour
 
     void Advance(float dt)
     {
-        if (paused)
-        {
-            return;
-        }
         if (clip == null)
         {
             Stop();

@@ -8,16 +8,14 @@ namespace UnityEngine
 {
     public static class Time
     {
-        static double s_Time, s_UnscaledTime, s_Realtime;
+        static double s_Time, s_UnscaledTime;
 
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float time => (float)s_Time;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static float realtimeSinceStartup => (float)s_Realtime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float dt)
         {
@@ -26,25 +24,20 @@ namespace UnityEngine
             deltaTime = dt * timeScale;
             s_Time += deltaTime;
             s_UnscaledTime += dt;
-            s_Realtime += dt;
         }
 
         internal static void Reset()
         {
-            s_Time = s_UnscaledTime = s_Realtime = 0;
+            s_Time = s_UnscaledTime = 0;
             deltaTime = unscaledDeltaTime = 0f;
             frameCount = 0;
             timeScale = 1f;
-            fixedDeltaTime = 0.02f;
         }
     }
 
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
-        Warning = 2,
-        Log = 3,
         Exception = 4
     }
 
@@ -60,30 +53,21 @@ namespace UnityEngine
         }
     }
 
-    // Writes to the console (errors to standard error) and raises Application.logMessageReceived.
+    // Writes to standard error and raises Application.logMessageReceived.
     public static class Debug
     {
-        public static void Log(object message) => Write(message, LogType.Log);
-        public static void Log(object message, Object context) => Write(message, LogType.Log);
-        public static void LogWarning(object message) => Write(message, LogType.Warning);
-        public static void LogWarning(object message, Object context) => Write(message, LogType.Warning);
-        public static void LogError(object message) => Write(message, LogType.Error);
-        public static void LogError(object message, Object context) => Write(message, LogType.Error);
+        public static void LogError(object message)
+        {
+            string text = message != null ? message.ToString() : "Null";
+            Console.Error.WriteLine("Error: " + text);
+            Application.Report(text, "", LogType.Error);
+        }
 
         public static void LogException(Exception exception)
         {
             string text = exception.GetType().Name + ": " + exception.Message;
             Console.Error.WriteLine(text + Environment.NewLine + exception.StackTrace);
             Application.Report(text, exception.StackTrace ?? "", LogType.Exception);
-        }
-
-        static void Write(object message, LogType type)
-        {
-            string text = message != null ? message.ToString() : "Null";
-            if (type == LogType.Log) Console.WriteLine(text);
-            else if (type == LogType.Warning) Console.WriteLine("Warning: " + text);
-            else Console.Error.WriteLine("Error: " + text);
-            Application.Report(text, "", type);
         }
     }
 

@@ -86,24 +86,9 @@ public static class GUILayout
         return Record("HorizontalSlider", null, value);
     }
 
-    // The field's content is its value, not a label, so it is answered by kind.
-    public static string TextField(string text, params GUILayoutOption[] options)
-    {
-        if (TryTake("TextField", null, out object answer))
-        {
-            text = Convert.ToString(answer, CultureInfo.InvariantCulture);
-        }
-        return Record("TextField", null, text);
-    }
-
     public static void Space(float pixels)
     {
         Record("Space", null, pixels);
-    }
-
-    public static void FlexibleSpace()
-    {
-        Record<object>("FlexibleSpace", null, null);
     }
 
     public static void BeginVertical(params GUILayoutOption[] options)
@@ -116,27 +101,7 @@ public static class GUILayout
         Record<object>("EndVertical", null, null);
     }
 
-    public static void BeginHorizontal(params GUILayoutOption[] options)
-    {
-        Record<object>("BeginHorizontal", null, null);
-    }
-
-    public static void EndHorizontal()
-    {
-        Record<object>("EndHorizontal", null, null);
-    }
-
     public static GUILayoutOption Width(float width)
-    {
-        return new GUILayoutOption();
-    }
-
-    public static GUILayoutOption Height(float height)
-    {
-        return new GUILayoutOption();
-    }
-
-    public static GUILayoutOption ExpandWidth(bool expand)
     {
         return new GUILayoutOption();
     }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: JsonUtility through Newtonsoft.Json, with Unity's rules of what is
-// written: public instance fields and [SerializeField] private ones (base class first), never properties.
+// written: public instance fields (base class first), never properties.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -83,7 +83,7 @@ public static class JsonUtility
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)))
+                    if (!f.IsInitOnly && !f.IsNotSerialized && f.IsPublic)
                     {
                         members.Add(f);
                     }

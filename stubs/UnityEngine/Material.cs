@@ -18,7 +18,6 @@ namespace UnityEngine
         }
 
         public int renderQueue { get; private set; } = 2000;
-        public bool isSupported => true;
 
         public static Shader Find(string name)
         {
@@ -49,11 +48,6 @@ namespace UnityEngine
         internal static Color GetColor(Dictionary<int, object> values, int id, Color fallback)
         {
             return values.TryGetValue(id, out object v) && v is Vector4 c ? (Color)c : fallback;
-        }
-
-        internal static Vector4 GetVector(Dictionary<int, object> values, int id)
-        {
-            return values.TryGetValue(id, out object v) && v is Vector4 c ? c : Vector4.zero;
         }
 
         internal static float GetFloat(Dictionary<int, object> values, int id)
@@ -114,14 +108,7 @@ namespace UnityEngine
 
         public Vector2 mainTextureOffset
         {
-            get { return GetTextureOffset("_MainTex"); }
             set { SetTextureOffset("_MainTex", value); }
-        }
-
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(m_Keywords).ToArray(); }
-            set { m_Keywords = new HashSet<string>(value ?? new string[0]); }
         }
 
         public bool HasProperty(int nameID) => m_Values.ContainsKey(nameID) || (m_Shader != null && m_Shader.Declares(nameID));
@@ -132,18 +119,10 @@ namespace UnityEngine
         // An unset colour the shader declares reads white, the usual shader default.
         public Color GetColor(int nameID) => PropertyValues.GetColor(m_Values, nameID, HasProperty(nameID) ? Color.white : Color.clear);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetVector(int nameID, Vector4 value) => m_Values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => PropertyValues.GetVector(m_Values, nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => PropertyValues.GetFloat(m_Values, nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => PropertyValues.GetTexture(m_Values, nameID);
@@ -153,12 +132,6 @@ namespace UnityEngine
         Vector4 GetST(string name)
         {
             return m_Values.TryGetValue(Shader.PropertyToID(name + "_ST"), out object v) && v is Vector4 st ? st : new Vector4(1f, 1f, 0f, 0f);
-        }
-
-        public Vector2 GetTextureOffset(string name)
-        {
-            Vector4 st = GetST(name);
-            return new Vector2(st.z, st.w);
         }
 
         public void SetTextureOffset(string name, Vector2 value)
@@ -184,25 +157,9 @@ namespace UnityEngine
 
         public bool isEmpty => m_Values.Count == 0;
 
-        public void Clear() => m_Values.Clear();
         public void SetColor(int nameID, Color value) => m_Values[nameID] = (Vector4)value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => PropertyValues.GetColor(m_Values, nameID, Color.clear);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetVector(int nameID, Vector4 value) => m_Values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => PropertyValues.GetVector(m_Values, nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => PropertyValues.GetFloat(m_Values, nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => PropertyValues.GetTexture(m_Values, nameID);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -214,7 +171,6 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
         Trilinear = 2
     }
@@ -222,36 +178,20 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5,
-        RGBAHalf = 17,
-        RGBAFloat = 20
+        RGBA32 = 4
     }
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
-        public TextureWrapMode wrapModeW { get; set; }
-
-        public TextureWrapMode wrapMode
-        {
-            get { return wrapModeU; }
-            set { wrapModeU = wrapModeV = wrapModeW = value; }
-        }
     }
 
     public sealed class Texture2D : Texture
@@ -264,13 +204,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
-            format = textureFormat;
             m_Pixels = new Color32[width * height];
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -279,14 +214,6 @@ namespace UnityEngine
                 throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of the texture");
             }
             colors.CopyTo(m_Pixels, 0);
-        }
-
-        public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
-        public void SetPixels(Color[] colors) => SetPixels32(Array.ConvertAll(colors, c => (Color32)c));
-        public Color[] GetPixels() => Array.ConvertAll(m_Pixels, c => (Color)c);
-
-        public void Apply()
-        {
         }
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)

@@ -57,7 +57,7 @@ public class UnityWebRequest : IDisposable
             error = downloadHandler?.Receive(bytes, path);
             result = error == null ? Result.Success : Result.DataProcessingError;
         }
-        return new UnityWebRequestAsyncOperation(this);
+        return new UnityWebRequestAsyncOperation();
     }
 
     public void Dispose()
@@ -68,13 +68,6 @@ public class UnityWebRequest : IDisposable
 
 public class UnityWebRequestAsyncOperation
 {
-    internal UnityWebRequestAsyncOperation(UnityWebRequest webRequest)
-    {
-        this.webRequest = webRequest;
-    }
-
-    public UnityWebRequest webRequest { get; }
-    public bool isDone => webRequest.isDone;
 }
 
 public class DownloadHandler : IDisposable
@@ -100,7 +93,6 @@ public sealed class DownloadHandlerAudioClip : DownloadHandler
     }
 
     public bool compressed { get; set; }
-    public bool streamAudio { get; set; }
     public AudioClip audioClip { get; private set; }
 
     public static AudioClip GetContent(UnityWebRequest www)

@@ -67,7 +67,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => Compare(x, y);
         public static bool operator !=(Object x, Object y) => !Compare(x, y);
-        public static implicit operator bool(Object exists) => !Compare(exists, null);
 
         // Destroy takes effect at the end of the frame (the last stage of EngineLoop.Step).
         public static void Destroy(Object obj)
@@ -76,8 +75,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -134,36 +131,14 @@ namespace UnityEngine
             s_PendingDestroy.Clear();
         }
 
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
         public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return Cloner.Clone(original, null, true, position, rotation);
-        }
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
         {
             return Cloner.Clone(original, parent, true, position, rotation);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, worldPositionStays);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return (T)Instantiate((Object)original, position, rotation);
-        }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
@@ -188,12 +163,6 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).ConvertAll(o => (T)o).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            List<Object> all = FindAll(typeof(T), false);
-            return all.Count > 0 ? (T)all[0] : null;
-        }
     }
 
     public static class Resources

@@ -11,11 +11,9 @@ public sealed partial class ParticleSystem : Component
     MainData mainData = new MainData();
     EmissionData emissionData = new EmissionData();
     ShapeData shapeData = new ShapeData();
-    NoiseData noiseData = new NoiseData();
     VelocityData velocityData = new VelocityData();
     SizeData sizeData = new SizeData();
     EnabledData rotationData = new EnabledData();
-    EnabledData sizeBySpeedData = new EnabledData();
     ColorData colorData = new ColorData();
     // Run-time state is not cloned: a copy starts empty, as in Unity.
     [System.NonSerialized] List<Particle> particles = new List<Particle>();
@@ -43,16 +41,13 @@ public sealed partial class ParticleSystem : Component
     public MainModule main => new MainModule(mainData);
     public EmissionModule emission => new EmissionModule(emissionData);
     public ShapeModule shape => new ShapeModule(shapeData);
-    public NoiseModule noise => new NoiseModule(noiseData);
+    public NoiseModule noise => new NoiseModule();
     public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(velocityData);
     public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(sizeData);
-    public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule(sizeBySpeedData);
+    public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule();
     public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(rotationData);
     public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(colorData);
 
-    public bool isPlaying => playing;
-    public bool isEmitting => playing && (mainData.loop || systemTime < mainData.duration);
-    public bool isStopped => !playing && !paused && particles.Count == 0;
     public int particleCount => particles.Count;
 
     public void Play()
@@ -90,22 +85,12 @@ public sealed partial class ParticleSystem : Component
         }
     }
 
-    public void Clear()
-    {
-        Clear(true);
-    }
-
     public void Clear(bool withChildren)
     {
         foreach (var ps in Family(withChildren))
         {
             ps.particles.Clear();
         }
-    }
-
-    public void Simulate(float t)
-    {
-        Simulate(t, true, true, true);
     }
 
     // Fast-forwards, then leaves the system paused as Unity does. Births carry their own age,

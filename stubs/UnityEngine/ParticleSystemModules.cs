@@ -4,7 +4,6 @@ namespace UnityEngine;
 
 public enum ParticleSystemCurveMode
 {
-    Constant = 0,
     Curve = 1,
     TwoCurves = 2,
     TwoConstants = 3
@@ -21,13 +20,9 @@ public enum ParticleSystemGradientMode
 
 public enum ParticleSystemShapeType
 {
-    Sphere = 0,
-    Hemisphere = 2,
     Cone = 4,
-    Box = 5,
     ConeVolume = 8,
-    Circle = 10,
-    SingleSidedEdge = 12
+    Circle = 10
 }
 
 public enum ParticleSystemSimulationSpace
@@ -75,14 +70,14 @@ public sealed partial class ParticleSystem
             m_CurveMax = max;
         }
 
-        public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-        public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-        public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-        public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-        public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-        public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-        public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-        public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
+        public ParticleSystemCurveMode mode { get => m_Mode; }
+        public float curveMultiplier { get => m_CurveMultiplier; }
+        public AnimationCurve curve { get => m_CurveMax; }
+        public AnimationCurve curveMin { get => m_CurveMin; }
+        public AnimationCurve curveMax { get => m_CurveMax; }
+        public float constant { get => m_ConstantMax; }
+        public float constantMin { get => m_ConstantMin; }
+        public float constantMax { get => m_ConstantMax; }
 
         public float Evaluate(float time, float lerpFactor)
         {
@@ -139,12 +134,12 @@ public sealed partial class ParticleSystem
         }
 
         public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-        public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-        public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-        public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
-        public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-        public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-        public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
+        public Gradient gradient { get => m_GradientMax; }
+        public Gradient gradientMin { get => m_GradientMin; }
+        public Gradient gradientMax { get => m_GradientMax; }
+        public Color color { get => m_ColorMax; }
+        public Color colorMin { get => m_ColorMin; }
+        public Color colorMax { get => m_ColorMax; }
 
         public Color Evaluate(float time, float lerpFactor)
         {
@@ -174,14 +169,9 @@ public sealed partial class ParticleSystem
         public float duration = 5f;
         public bool loop = true;
         public MinMaxCurve startLifetime = 5f;
-        public MinMaxCurve startSpeed = 5f;
-        public bool startSize3D;
         public MinMaxCurve startSize = 1f;
-        public MinMaxCurve startSizeY = 1f;
-        public MinMaxCurve startSizeZ = 1f;
         public MinMaxCurve startRotation;
         public MinMaxGradient startColor = Color.white;
-        public MinMaxCurve gravityModifier;
         public ParticleSystemSimulationSpace simulationSpace;
         public Transform customSimulationSpace;
         public float simulationSpeed = 1f;
@@ -209,18 +199,6 @@ public sealed partial class ParticleSystem
         public Vector3 scale = Vector3.one;
     }
 
-    internal sealed class NoiseData
-    {
-        public bool enabled;
-        public bool separateAxes;
-        public MinMaxCurve strengthX = 1f;
-        public MinMaxCurve strengthY = 1f;
-        public MinMaxCurve strengthZ = 1f;
-        public float frequency = 0.5f;
-        public MinMaxCurve scrollSpeed;
-        public bool damping = true;
-    }
-
     internal sealed class VelocityData
     {
         public bool enabled;
@@ -228,10 +206,6 @@ public sealed partial class ParticleSystem
         public MinMaxCurve x;
         public MinMaxCurve y;
         public MinMaxCurve z;
-        public MinMaxCurve orbitalX;
-        public MinMaxCurve orbitalY;
-        public MinMaxCurve orbitalZ;
-        public MinMaxCurve radial;
     }
 
     internal sealed class SizeData
@@ -263,24 +237,23 @@ public sealed partial class ParticleSystem
             this.d = d;
         }
 
-        public float duration { get => d.duration; set => d.duration = value; }
-        public bool loop { get => d.loop; set => d.loop = value; }
         public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
-        public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
-        public bool startSize3D { get => d.startSize3D; set => d.startSize3D = value; }
+        // Not simulated: start speed, 3D start size and gravity are taken and dropped.
+        public MinMaxCurve startSpeed { set { } }
+        public bool startSize3D { set { } }
         // As in Unity, startSize and startSizeX are one setting.
         public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
-        public MinMaxCurve startSizeX { get => d.startSize; set => d.startSize = value; }
-        public MinMaxCurve startSizeY { get => d.startSizeY; set => d.startSizeY = value; }
-        public MinMaxCurve startSizeZ { get => d.startSizeZ; set => d.startSizeZ = value; }
+        public MinMaxCurve startSizeX { set => d.startSize = value; }
+        public MinMaxCurve startSizeY { set { } }
+        public MinMaxCurve startSizeZ { set { } }
         public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
         public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
-        public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
+        public MinMaxCurve gravityModifier { set { } }
         public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
         public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
-        public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
+        public float simulationSpeed { set => d.simulationSpeed = value; }
         public int maxParticles { get => d.maxParticles; set => d.maxParticles = Mathf.Max(0, value); }
-        public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
+        public bool playOnAwake { set => d.playOnAwake = value; }
     }
 
     public struct EmissionModule
@@ -305,7 +278,7 @@ public sealed partial class ParticleSystem
             this.d = d;
         }
 
-        public bool enabled { get => d.enabled; set => d.enabled = value; }
+        public bool enabled { set => d.enabled = value; }
         public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
         public float angle { get => d.angle; set => d.angle = value; }
         public float radius { get => d.radius; set => d.radius = value; }
@@ -317,23 +290,17 @@ public sealed partial class ParticleSystem
         public Vector3 scale { get => d.scale; set => d.scale = value; }
     }
 
+    // Not simulated: the noise settings are taken and dropped.
     public struct NoiseModule
     {
-        readonly NoiseData d;
-
-        internal NoiseModule(NoiseData d)
-        {
-            this.d = d;
-        }
-
-        public bool enabled { get => d.enabled; set => d.enabled = value; }
-        public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
-        public MinMaxCurve strengthX { get => d.strengthX; set => d.strengthX = value; }
-        public MinMaxCurve strengthY { get => d.strengthY; set => d.strengthY = value; }
-        public MinMaxCurve strengthZ { get => d.strengthZ; set => d.strengthZ = value; }
-        public float frequency { get => d.frequency; set => d.frequency = value; }
-        public MinMaxCurve scrollSpeed { get => d.scrollSpeed; set => d.scrollSpeed = value; }
-        public bool damping { get => d.damping; set => d.damping = value; }
+        public bool enabled { set { } }
+        public bool separateAxes { set { } }
+        public MinMaxCurve strengthX { set { } }
+        public MinMaxCurve strengthY { set { } }
+        public MinMaxCurve strengthZ { set { } }
+        public float frequency { set { } }
+        public MinMaxCurve scrollSpeed { set { } }
+        public bool damping { set { } }
     }
 
     public struct VelocityOverLifetimeModule
@@ -345,15 +312,16 @@ public sealed partial class ParticleSystem
             this.d = d;
         }
 
-        public bool enabled { get => d.enabled; set => d.enabled = value; }
-        public ParticleSystemSimulationSpace space { get => d.space; set => d.space = value; }
-        public MinMaxCurve x { get => d.x; set => d.x = value; }
-        public MinMaxCurve y { get => d.y; set => d.y = value; }
-        public MinMaxCurve z { get => d.z; set => d.z = value; }
-        public MinMaxCurve orbitalX { get => d.orbitalX; set => d.orbitalX = value; }
-        public MinMaxCurve orbitalY { get => d.orbitalY; set => d.orbitalY = value; }
-        public MinMaxCurve orbitalZ { get => d.orbitalZ; set => d.orbitalZ = value; }
-        public MinMaxCurve radial { get => d.radial; set => d.radial = value; }
+        public bool enabled { set => d.enabled = value; }
+        public ParticleSystemSimulationSpace space { set => d.space = value; }
+        public MinMaxCurve x { set => d.x = value; }
+        public MinMaxCurve y { set => d.y = value; }
+        public MinMaxCurve z { set => d.z = value; }
+        // Not simulated: orbital and radial velocity are taken and dropped.
+        public MinMaxCurve orbitalX { set { } }
+        public MinMaxCurve orbitalY { set { } }
+        public MinMaxCurve orbitalZ { set { } }
+        public MinMaxCurve radial { set { } }
     }
 
     public struct SizeOverLifetimeModule
@@ -372,16 +340,10 @@ public sealed partial class ParticleSystem
         public MinMaxCurve z { get => d.z; set => d.z = value; }
     }
 
+    // Not simulated: the setting is taken and dropped.
     public struct SizeBySpeedModule
     {
-        readonly EnabledData d;
-
-        internal SizeBySpeedModule(EnabledData d)
-        {
-            this.d = d;
-        }
-
-        public bool enabled { get => d.enabled; set => d.enabled = value; }
+        public bool enabled { set { } }
     }
 
     public struct RotationOverLifetimeModule

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: renderers, meshes and the UnityEngine.Rendering enums. Nothing is drawn;
-// every setting is stored and given back.
+// every setting but a mesh's texture coordinates is stored.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -9,25 +9,19 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum ReflectionProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
+        BlendProbes = 1
     }
 }
 
@@ -74,7 +68,6 @@ namespace UnityEngine
 
         public Material[] sharedMaterials
         {
-            get { return (Material[])m_Materials.Clone(); }
             set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; }
         }
 
@@ -82,18 +75,6 @@ namespace UnityEngine
         public Material material
         {
             get { return Own(0); }
-            set { sharedMaterial = value; }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                var all = new Material[m_Materials.Length];
-                for (int i = 0; i < all.Length; i++) all[i] = Own(i);
-                return all;
-            }
-            set { sharedMaterials = value; }
         }
 
         Material Own(int index)
@@ -126,12 +107,6 @@ namespace UnityEngine
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(m_Block);
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            m_SlotBlocks.TryGetValue(materialIndex, out MaterialPropertyBlock block);
-            properties.CopyFrom(block);
-        }
-
         // An empty block clears, as in Unity.
         static MaterialPropertyBlock Copy(MaterialPropertyBlock properties)
         {
@@ -149,11 +124,7 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
+        Stretch = 1
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -162,7 +133,6 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
         public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
         public float sortingFudge { get; set; }
         public Vector3 flip { get; set; }
@@ -171,18 +141,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get { return sharedMesh; }
-            set { sharedMesh = value; }
-        }
     }
 
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = new Vector3[0];
-        Vector2[] m_Uv = new Vector2[0];
         Color[] m_Colors = new Color[0];
         List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
 
@@ -195,10 +158,10 @@ namespace UnityEngine
             set { m_Vertices = Copy(value); }
         }
 
+        // Nothing is drawn, so the texture coordinates are taken and dropped.
         public Vector2[] uv
         {
-            get { return (Vector2[])m_Uv.Clone(); }
-            set { m_Uv = Copy(value); }
+            set { }
         }
 
         public Color[] colors
@@ -209,19 +172,12 @@ namespace UnityEngine
 
         public Color32[] colors32
         {
-            get { return Array.ConvertAll(m_Colors, c => (Color32)c); }
             set { m_Colors = value != null ? Array.ConvertAll(value, c => (Color)c) : new Color[0]; }
         }
 
         // Setting the triangles leaves one submesh holding them and refits the bounds, as in Unity.
         public int[] triangles
         {
-            get
-            {
-                var all = new List<int>();
-                foreach (int[] sub in m_SubMeshes) all.AddRange(sub);
-                return all.ToArray();
-            }
             set
             {
                 m_SubMeshes = new List<int[]> { Copy(value) };
@@ -231,15 +187,12 @@ namespace UnityEngine
 
         public int subMeshCount
         {
-            get { return m_SubMeshes.Count; }
             set
             {
                 while (m_SubMeshes.Count > Math.Max(value, 0)) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
                 while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]);
             }
         }
-
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {

@@ -19,8 +19,6 @@ namespace UnityEngine
             s_All.Add(this);
         }
 
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
 
@@ -36,8 +34,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras => s_All.FindAll(c => c.isActiveAndEnabled).ToArray();
-
         internal override void Released()
         {
             base.Released();
@@ -47,10 +43,8 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
         Directional = 1,
-        Point = 2,
-        Area = 3
+        Point = 2
     }
 
     public sealed class Light : Behaviour
@@ -65,9 +59,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -89,7 +80,6 @@ namespace UnityEngine
 
     public static class RenderSettings
     {
-        public static bool fog { get; set; }
         public static Color fogColor { get; set; }
         public static float fogDensity { get; set; }
         public static Material skybox { get; set; }
@@ -104,7 +94,6 @@ namespace UnityEngine
         // Unity's defaults for a new scene.
         internal static void Reset()
         {
-            fog = false;
             fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
             fogDensity = 0.01f;
             skybox = null;
@@ -115,7 +104,6 @@ namespace UnityEngine
 
     public enum ColorSpace
     {
-        Uninitialized = -1,
         Gamma = 0,
         Linear = 1
     }
