@@ -20,24 +20,3 @@ public class BepInPlugin : Attribute
 
     public Version Version { get; }
 }
-
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public class BepInDependency : Attribute
-{
-    [Flags]
-    public enum DependencyFlags
-    {
-        HardDependency = 1,
-        SoftDependency = 2,
-    }
-
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-    {
-        this.DependencyGUID = DependencyGUID;
-        this.Flags = Flags;
-    }
-
-    public string DependencyGUID { get; }
-
-    public DependencyFlags Flags { get; }
-}

@@ -22,8 +22,6 @@ public abstract class BaseUnityPlugin : MonoBehaviour
         {
             Metadata = metadata,
             Instance = this,
-            Location = GetType().Assembly.Location,
-            Dependencies = GetType().GetCustomAttributes<BepInDependency>(),
         };
         Logger = new ManualLogSource(metadata.Name);
         Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);

@@ -32,42 +32,14 @@ public static class Chainloader
                 found[metadata.GUID] = new PluginInfo
                 {
                     Metadata = metadata,
-                    Location = Path.GetFullPath(file),
-                    Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(),
                 };
                 types[metadata.GUID] = type;
             }
         }
 
-        // Dependencies first; a plugin whose hard dependency is missing (or itself skipped) is not loaded.
-        var loadable = new Dictionary<string, bool>();
         var order = new List<PluginInfo>();
-        bool Visit(PluginInfo info)
-        {
-            string guid = info.Metadata.GUID;
-            if (loadable.TryGetValue(guid, out bool ok))
-                return ok;
-            // Reached again while visiting its own dependencies: a cycle, which counts as missing.
-            loadable[guid] = false;
-            var missing = new List<string>();
-            foreach (BepInDependency dependency in info.Dependencies)
-            {
-                bool present = PluginInfos.ContainsKey(dependency.DependencyGUID)
-                    || (found.TryGetValue(dependency.DependencyGUID, out PluginInfo other) && Visit(other));
-                if (!present && (dependency.Flags & BepInDependency.DependencyFlags.HardDependency) != 0)
-                    missing.Add(dependency.DependencyGUID);
-            }
-            if (missing.Count > 0)
-            {
-                Log.LogError($"Could not load [{Describe(info)}] because it has missing dependencies: {string.Join(", ", missing)}");
-                return false;
-            }
-            loadable[guid] = true;
-            order.Add(info);
-            return true;
-        }
         foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal))
-            Visit(found[guid]);
+            order.Add(found[guid]);
 
         Log.LogInfo($"{order.Count} plugin{(order.Count == 1 ? "" : "s")} to load");
         if (ManagerObject == null)

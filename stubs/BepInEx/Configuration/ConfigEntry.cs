@@ -113,8 +113,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
         typedValue = Clamp(defaultValue);
     }
 
-    public event EventHandler SettingChanged;
-
     public T Value
     {
         get => typedValue;
@@ -124,7 +122,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (Equals(typedValue, value))
                 return;
             typedValue = value;
-            SettingChanged?.Invoke(this, EventArgs.Empty);
             ConfigFile.OnSettingChanged();
         }
     }

@@ -17,10 +17,6 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
     readonly BepInPlugin owner;
     bool holdSaves;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-    {
-    }
-
     internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin owner)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
@@ -34,12 +30,6 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
     public string ConfigFilePath { get; }
 
     public bool SaveOnConfigSet { get; set; } = true;
-
-    public ICollection<ConfigDefinition> Keys => entries.Keys;
-
-    public int Count => entries.Count;
-
-    public ConfigEntryBase this[ConfigDefinition key] => entries[key];
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));

@@ -7,14 +7,12 @@ namespace BepInEx.Logging;
 [Flags]
 public enum LogLevel
 {
-    None = 0,
     Fatal = 1,
     Error = 2,
     Warning = 4,
     Message = 8,
     Info = 16,
     Debug = 32,
-    All = Fatal | Error | Warning | Message | Info | Debug,
 }
 
 public class LogEventArgs : EventArgs
@@ -41,18 +39,13 @@ public class ManualLogSource
 
     public string SourceName { get; }
 
-    public event EventHandler<LogEventArgs> LogEvent;
-
     public void Log(LogLevel level, object data)
     {
         var args = new LogEventArgs(data, level, this);
         Console.WriteLine(args);
-        LogEvent?.Invoke(this, args);
         foreach (var listener in Logger.Listeners)
             listener.LogEvent(this, args);
     }
-
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
 
     public void LogError(object data) => Log(LogLevel.Error, data);
 
