@@ -34,11 +34,8 @@ public class GameScene
 {
     public Transform Player;
     public Camera Camera;
-    public Renderer Hull;
     public Sun Sun;
     public Moon Moon;
-    public Stars Stars;
-    public Rainbow Rainbow;
     public Wind Wind;
     public Weather Weather;
     public Region Region;
@@ -46,12 +43,8 @@ public class GameScene
     public WanderingStorm[] Storms;
     public Rain Rain;
     public FogEffectController FogEffect;
-    public HorizonFog HorizonFog;
     public OceanColorBlender Ocean;
     public Compass Compass;
-    public ShipItemClock Clock;
-    public ChronometerTime Chronometer;
-    public IslandDistanceTracker IslandTracker;
     public SaveLoadManager SaveLoad;
 
     // Call after EngineLoop.Reset(). Components that find their parts in Awake are added after them.
@@ -93,13 +86,13 @@ public class GameScene
         scene.Moon.moonlightWorld = moonlight;
         GameObject starsObject = new GameObject("Stars");
         Mesh(starsObject, Mat("Sprites/Default", "Stars", Color.white));
-        scene.Stars = starsObject.AddComponent<Stars>();
+        starsObject.AddComponent<Stars>();
         GameObject rainbowObject = new GameObject("Rainbow");
         foreach (string part in new[] { "Main Rainbow", "Double Rainbow", "Rainbow Glow" })
         {
             Mesh(Child(part, rainbowObject.transform, Vector3.zero), Mat("Sprites/Default", part, new Color(1f, 1f, 1f, 0f)));
         }
-        scene.Rainbow = rainbowObject.AddComponent<Rainbow>();
+        rainbowObject.AddComponent<Rainbow>();
 
         Transform world = new GameObject("Shifting World").transform;
         Refs.shiftingWorld = world;
@@ -118,16 +111,16 @@ public class GameScene
         eye.AddComponent<OutlineEffect>();
         Refs.observerMirror = eye.transform;
         GameObject hull = Child("Hull", boat.transform, Vector3.zero);
-        scene.Hull = Mesh(hull, Mat("Standard", "Hull", new Color(0.45f, 0.3f, 0.2f)));
+        Mesh(hull, Mat("Standard", "Hull", new Color(0.45f, 0.3f, 0.2f)));
         hull.AddComponent<Outline>();
         // The cabin, which rain and snow stay out of.
         Child("Cabin", boat.transform, new Vector3(0f, 2f, 0f)).AddComponent<BoxCollider>().size = new Vector3(3f, 2.5f, 5f);
         scene.Compass = Child("Compass", boat.transform, new Vector3(0f, 1f, 1f)).AddComponent<Compass>();
-        scene.Chronometer = Child("Chronometer", boat.transform, new Vector3(0.5f, 1f, 1f)).AddComponent<ChronometerTime>();
+        Child("Chronometer", boat.transform, new Vector3(0.5f, 1f, 1f)).AddComponent<ChronometerTime>();
         GameObject clock = Child("Clock", boat.transform, new Vector3(-0.5f, 1f, 1f));
         Child("Hour Hand", clock.transform, Vector3.zero);
         Child("Minute Hand", clock.transform, Vector3.zero);
-        scene.Clock = clock.AddComponent<ShipItemClock>();
+        clock.AddComponent<ShipItemClock>();
 
         scene.Wind = new GameObject("Wind").AddComponent<Wind>();
 
@@ -162,7 +155,7 @@ public class GameScene
         scene.FogEffect.fogParticles = Particles("Floating Mist", fog.transform, Vector3.zero, mist, 200, 6f, 10f, 300f);
         GameObject horizon = Child("Horizon Fog", eye.transform, Vector3.zero);
         horizon.transform.localScale = new Vector3(1f, 1f, 10f);
-        scene.HorizonFog = horizon.AddComponent<HorizonFog>();
+        horizon.AddComponent<HorizonFog>();
         GameObject ocean = new GameObject("Ocean");
         Mesh(ocean, new Material(Shader.Find("Crest/Ocean")) { name = "Ocean" });
         scene.Ocean = ocean.AddComponent<OceanColorBlender>();
@@ -221,7 +214,7 @@ public class GameScene
 
         Child("Island North", world, new Vector3(0f, 0f, 60000f)).AddComponent<Island>().radius = 3000f;
         Child("Island West", world, new Vector3(-90000f, 0f, -40000f)).AddComponent<Island>().radius = 4000f;
-        scene.IslandTracker = new GameObject("Island Distance Tracker").AddComponent<IslandDistanceTracker>();
+        new GameObject("Island Distance Tracker").AddComponent<IslandDistanceTracker>();
         scene.SaveLoad = new GameObject("Save Load Manager").AddComponent<SaveLoadManager>();
         GameState.playing = true;
         return scene;

@@ -33,8 +33,6 @@ namespace cakeslice
         private readonly LinkedList<T> list = new LinkedList<T>();
         private readonly Dictionary<T, LinkedListNode<T>> nodes = new Dictionary<T, LinkedListNode<T>>();
 
-        public int Count => nodes.Count;
-
         public bool Add(T item)
         {
             if (nodes.ContainsKey(item))
@@ -56,11 +54,6 @@ namespace cakeslice
             return true;
         }
 
-        public bool Contains(T item)
-        {
-            return nodes.ContainsKey(item);
-        }
-
         public IEnumerator<T> GetEnumerator()
         {
             return list.GetEnumerator();
@@ -72,14 +65,11 @@ namespace cakeslice
         }
     }
 
-    // On the camera: before it renders, the outline pass reads each outlined renderer's colour.
+    // On the camera: the outline pass runs before it renders (nothing is drawn).
     public class OutlineEffect : MonoBehaviour
     {
         public static OutlineEffect Instance;
-        // The colours the last outline pass drew with, one per visible outline.
-        public readonly List<Color> drawnColors = new List<Color>();
         private LinkedSet<Outline> outlines = new LinkedSet<Outline>();
-        private readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         private void Awake()
         {
@@ -98,18 +88,6 @@ namespace cakeslice
 
         private void OnPreRender()
         {
-            drawnColors.Clear();
-            foreach (Outline outline in outlines)
-            {
-                Renderer renderer = outline != null ? outline.Renderer : null;
-                if (renderer == null || !renderer.isVisible || renderer.sharedMaterial == null)
-                {
-                    continue;
-                }
-                renderer.GetPropertyBlock(block);
-                Color color = renderer.sharedMaterial.color;
-                drawnColors.Add(block.isEmpty ? color : block.GetColor("_Color"));
-            }
         }
     }
 }

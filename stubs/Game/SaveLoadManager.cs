@@ -11,15 +11,9 @@ using UnityEngine;
 // position, then "[modData]" with one line per GameState.modData entry.
 public class SaveLoadManager : MonoBehaviour
 {
-    public static SaveLoadManager instance;
     // The save being written or read.
     private Dictionary<string, string> gameLines;
     private Dictionary<string, string> modLines;
-
-    private void Awake()
-    {
-        instance = this;
-    }
 
     public void SaveGame(string path)
     {

@@ -184,9 +184,7 @@ public struct OceanColorPalette
 
 public enum PortRegion
 {
-    alankh,
-    emerald,
-    medi
+    alankh
 }
 
 // Its area is the BoxCollider on its GameObject.

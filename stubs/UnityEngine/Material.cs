@@ -158,8 +158,6 @@ namespace UnityEngine
         public bool isEmpty => m_Values.Count == 0;
 
         public void SetColor(int nameID, Color value) => m_Values[nameID] = (Vector4)value;
-        public Color GetColor(int nameID) => PropertyValues.GetColor(m_Values, nameID, Color.clear);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
