@@ -13,14 +13,6 @@ namespace ConfigurationManager
     [BepInPlugin("com.bepis.bepinex.configurationmanager", "Configuration Manager", "18.0")]
     public class ConfigurationManager : BaseUnityPlugin
     {
-        public bool DisplayingWindow { get; set; }
-
-        void OnGUI()
-        {
-            if (DisplayingWindow)
-                DrawCustomDrawers();
-        }
-
         // Returns the entries drawn, in the order drawn.
         public List<ConfigEntryBase> DrawCustomDrawers()
         {

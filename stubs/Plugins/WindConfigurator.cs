@@ -8,11 +8,9 @@ namespace WindConfigurator
     [BepInPlugin("com.jdoe.sailwind.windconfigurator", "Wind Configurator", "1.0.0")]
     public class WindConfiguratorPlugin : BaseUnityPlugin
     {
-        public ConfigEntry<float> BonusCap { get; private set; }
-
         void Awake()
         {
-            BonusCap = Config.Bind("Open Ocean Wind", "Storm + Ocean Bonus Cap", 40f,
+            Config.Bind("Open Ocean Wind", "Storm + Ocean Bonus Cap", 40f,
                 new ConfigDescription("Largest wind a storm may add to the open-ocean wind.", new AcceptableValueRange<float>(10f, 80f)));
         }
     }
