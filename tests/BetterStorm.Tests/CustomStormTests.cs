@@ -272,16 +272,16 @@ namespace BetterStorm.Tests
             using (var game = new GameHarness())
             {
                 WanderingStorm[] storms = game.Scene.Storms;
-                Assert.All(storms, storm => Assert.Equal(36, storm.GetComponentsInChildren<StormEyePart>().Length));
+                Assert.All(storms, storm => Assert.Equal(36, storm.gameObject.GetComponentsInChildren<StormEyePart>().Length));
                 game.Plugin.GameStormFormation.Value = false;
                 game.Step(0.5f);
-                Assert.All(storms, storm => Assert.Empty(storm.GetComponentsInChildren<StormEyePart>()));
+                Assert.All(storms, storm => Assert.Empty(storm.gameObject.GetComponentsInChildren<StormEyePart>()));
                 // The game's own cloud size is back.
                 Assert.All(storms, storm => Assert.Equal(3000f, StormAccess.BottomParticles(storm).main.startSize.constantMax));
 
                 game.Plugin.GameStormFormation.Value = true;
                 game.Step(0.5f);
-                Assert.All(storms, storm => Assert.Equal(36, storm.GetComponentsInChildren<StormEyePart>().Length));
+                Assert.All(storms, storm => Assert.Equal(36, storm.gameObject.GetComponentsInChildren<StormEyePart>().Length));
                 Assert.Empty(game.Errors);
             }
         }
