@@ -133,7 +133,7 @@ namespace BetterStorm
             int end = (next + Slice < parts.Count) ? next + Slice : parts.Count;
             for (; next < end; next++)
             {
-                if (want) Apply(parts[next], gain); else PutBack(parts[next]);
+                if (want) Apply(parts[next], passGain); else PutBack(parts[next]);
             }
             if (next >= parts.Count)
             {

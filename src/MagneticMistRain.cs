@@ -12,7 +12,7 @@ namespace BetterStorm
             float target = 0f;
             if (StormInfluenceService.TryGetCurrent(out StormInfluence influence) && influence.IsMagneticMist)
             {
-                // NormalizedDistance is 1 at the eye, so rain grows toward the center.
+                // NormalizedDistance is 0 at the eye, so rain grows toward the center.
                 target = MagneticMistRules.RainTarget(influence.NormalizedDistance);
             }
 

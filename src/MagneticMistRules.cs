@@ -167,7 +167,7 @@ namespace BetterStorm
         }
 
         /// <summary>Horn's own rain: starts at 0.66 and is full by 0.33.</summary>
-        /// <param name="normalized">The template's near-shell NormalizedDistance: 1 at the eye, 0 at its horn edge.</param>
+        /// <param name="normalized">The template's near-shell NormalizedDistance: 0 at the eye, 1 at its horn edge.</param>
         internal static float RainTarget(float normalized)
         {
             // Rain is 0 at 0.66 or more and 3 at 0.33 or less. For example, 0.495 gives 1.5.

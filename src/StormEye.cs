@@ -812,7 +812,7 @@ namespace BetterStorm
                 // Sectors nearer the viewer than the storm axis at their height get a lower fudge,
                 // so they sort in front of farther sectors. Each higher tier adds 500, capped at
                 // 1499.
-                float fudge = Mathf.Min(FrontFudgeStep * fronts[i].Index, 1499f) + toAxis - Vector3.Distance(viewer, middle);
+                float fudge = Mathf.Min(FrontFudgeStep * fronts[i].Index, 1499f) + Vector3.Distance(viewer, middle) - toAxis;
                 // The tangent points of the ring seen from the viewer lie at r²/d along the
                 // centre-to-viewer direction. For example, ring 6000 and distance 12000 give 3000.
                 // Sectors whose centre projects short of that are on the far side and are pushed
