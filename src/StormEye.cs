@@ -97,10 +97,10 @@ namespace BetterStorm
         /// <summary>
         /// One entry per FogDome column. 97 columns put column 0 and column 96 both at 0°.
         /// </summary>
-        private readonly float[] coverTop = new float[97];
-        private readonly float[] coverAlpha = new float[97];
-        private readonly float[] coverFrom = new float[97];
-        private readonly float[] coverTo = new float[97];
+        private readonly float[] coverTop = new float[FogDome.Columns];
+        private readonly float[] coverAlpha = new float[FogDome.Columns];
+        private readonly float[] coverFrom = new float[FogDome.Columns];
+        private readonly float[] coverTo = new float[FogDome.Columns];
         /// <summary>
         /// Starts at -1 so the first UpdateRing call applies.
         /// </summary>
@@ -199,33 +199,33 @@ namespace BetterStorm
             }
 
             Vector3 centre = storm.transform.position;
-            Place(layer, centre, 950f);
+            Place(layer, centre, StormEyeShape.LoweredBase);
             ParticleSystem.MainModule main = layer.main;
-            main.startSize = new ParticleSystem.MinMaxCurve(1500f, 3500f);
+            main.startSize = new ParticleSystem.MinMaxCurve(StormEyeShape.PuffMin, StormEyeShape.PuffMax);
             // Runs before any tier is cloned, so every wall and front copy inherits the flattened
             // size, rotation and flip from the layer.
             Flatten(layer);
 
             // The wall puff budget is divided across the wall tiers.
-            float[] wallBottoms = shape.HasEye ? StormEyeShape.TierBottoms(shape.WallTop, 250f, 1) : new float[0];
+            float[] wallBottoms = shape.HasEye ? StormEyeShape.TierBottoms(shape.WallTop, StormEyeShape.WallTierStep, 1) : new float[0];
             for (int i = 0; i < wallBottoms.Length; i++)
             {
                 Tier wall = eye.AddTier(eye.walls,
                     "Better Storm " + shape.Label + " eye wall" + (i > 0 ? " " + (i + 1) : ""),
                     centre, wallBottoms[i], i);
                 ParticleSystem.MainModule wallMain = wall.Particles.main;
-                wallMain.startSize = new ParticleSystem.MinMaxCurve(1800f, 3500f);
-                Volume(wall.Particles, shape.WallEmitInner, shape.WallEmitOuter, 150f,
-                    StormEyeShape.Puffs(shape.WallEmitInner, shape.WallEmitOuter, 120f / wallBottoms.Length));
+                wallMain.startSize = new ParticleSystem.MinMaxCurve(StormEyeShape.WallPuffMin, StormEyeShape.PuffMax);
+                Volume(wall.Particles, shape.WallEmitInner, shape.WallEmitOuter, StormEyeShape.TierDepth,
+                    StormEyeShape.Puffs(shape.WallEmitInner, shape.WallEmitOuter, StormEyeShape.WallPerKm2 / wallBottoms.Length));
                 ParticleSystem.VelocityOverLifetimeModule velocity = wall.Particles.velocityOverLifetime;
                 velocity.enabled = true;
                 velocity.space = ParticleSystemSimulationSpace.Local;
                 velocity.orbitalX = 0f;
-                velocity.orbitalY = 0.006f;
+                velocity.orbitalY = StormEyeShape.WallTurn;
                 velocity.orbitalZ = 0f;
             }
 
-            float[] frontBottoms = StormEyeShape.TierBottoms(shape.WallTop, 350f, shape.FrontTiers);
+            float[] frontBottoms = StormEyeShape.TierBottoms(shape.WallTop, StormEyeShape.FrontTierStep, shape.FrontTiers);
             for (int tier = 0; tier < frontBottoms.Length; tier++)
             {
                 Material shared = null;
@@ -233,20 +233,20 @@ namespace BetterStorm
                 {
                     Tier front = eye.AddTier(eye.fronts,
                         "Better Storm " + shape.Label + " storm front " + (tier + 1) + " sector " + (sector + 1),
-                        centre, frontBottoms[tier] + (tier > 0 ? 428.75003f : 0f), tier, shared);
+                        centre, frontBottoms[tier] + (tier > 0 ? StormEyeShape.UpperLift : 0f), tier, shared);
                     // The first sector of a tier creates the fog-free material, and the other
                     // eleven reuse it. So only sector 0 sets its colour in ToneTier and destroys
                     // it in DestroyTiers.
                     shared = front.Clear;
                     front.Sector = sector;
-                    front.SetBack = 0f;
+                    front.SetBack = StormEyeShape.FrontSetBack;
                     // Set after AddTier because Place resets rotation to identity. Twelve sectors
                     // 30° apart, each a 30° arc from UpdateRing, together close the full circle.
                     front.Particles.transform.rotation = Quaternion.Euler(0f, sector * 360f / FrontSectors, 0f);
                     if (tier > 0)
                     {
                         ParticleSystem.SizeOverLifetimeModule size = front.Particles.sizeOverLifetime;
-                        size.y = Scaled(size.x, 0.6f);
+                        size.y = Scaled(size.x, StormEyeShape.UpperFlatness);
                     }
                 }
             }
@@ -448,7 +448,7 @@ namespace BetterStorm
             size.x = across;
             // Puffs are a quarter as tall as they are wide. The flip value turns about half of
             // them over horizontally.
-            size.y = Scaled(across, 0.25f);
+            size.y = Scaled(across, StormEyeShape.Flatness);
             size.z = across;
             ParticleSystem.MainModule main = ps.main;
             main.startRotation = new ParticleSystem.MinMaxCurve(-0.05f, 0.05f);
@@ -567,7 +567,7 @@ namespace BetterStorm
             // For example, radius 3000, border 0.66 and range 5000 give 6300. The ring is always
             // at least 900 wider than the wall.
             float outer = storm.GetRadius() + CloudyBorder(weatherStorms) * Range(weatherStorms);
-            outer = Mathf.Max(outer, inner + 900f);
+            outer = Mathf.Max(outer, inner + StormEyeShape.FrontWidth);
             // Shifts under 1 unit skip the rebuild, since Volume rewrites shape and rate.
             if (Mathf.Abs(outer - ringOuter) < 1f)
             {
@@ -576,14 +576,14 @@ namespace BetterStorm
 
             ringOuter = outer;
             StormAccess.ParticleDistance(storm) = SightLimit;
-            Volume(layer, inner, outer, 150f, StormEyeShape.Puffs(inner, outer, 15f));
+            Volume(layer, inner, outer, StormEyeShape.TierDepth, StormEyeShape.Puffs(inner, outer, StormEyeShape.LayerPerKm2));
             for (int i = 0; i < fronts.Count; i++)
             {
                 float frontOuter = outer - fronts[i].SetBack;
                 // Each front is a band at most 900 wide, ending at the ring edge and never
                 // reaching inside the wall.
-                float frontInner = Mathf.Max(inner, frontOuter - 900f);
-                Volume(fronts[i].Particles, frontInner, frontOuter, 600f,
+                float frontInner = Mathf.Max(inner, frontOuter - StormEyeShape.FrontWidth);
+                Volume(fronts[i].Particles, frontInner, frontOuter, StormEyeShape.FrontDepth,
                     StormEyeShape.Puffs(frontInner, frontOuter, 2.5f), 30f);
             }
         }
@@ -619,7 +619,7 @@ namespace BetterStorm
             dark.a = 1f;
             wallDark.a = 1f;
 
-            haze = StormEyeShape.Haze(distance, SightLimit, ringOuter, 800f);
+            haze = StormEyeShape.Haze(distance, SightLimit, ringOuter, StormEyeShape.StormSightFade);
             // At full haze every cloud is hidden. Only the sun tint is kept current, and the cover
             // is hidden.
             ShowCloud(haze < 1f);
@@ -937,7 +937,7 @@ namespace BetterStorm
             }
 
             bool any = false;
-            for (int i = 0; i < 97; i++)
+            for (int i = 0; i < FogDome.Columns; i++)
             {
                 // The ray from the viewer along column i meets the ring circle at t = -along ±
                 // sqrt(along² - (d² - r²)). Inside the ring, only the far root is positive.
@@ -962,7 +962,7 @@ namespace BetterStorm
                     // Columns that miss the ring take the tangent length. Column i is read as
                     // lying at bearing 360·i/96, measured like Atan2(z, x). It stays full within
                     // 3° past the ring's half-angle and fades out by 12°.
-                    float past = Mathf.Abs(Mathf.DeltaAngle(360f * i / 96f, bearing)) - halfAngle;
+                    float past = Mathf.Abs(Mathf.DeltaAngle(360f * i / FogDome.Segments, bearing)) - halfAngle;
                     alpha = WithinClip(tangent, farClip) *
                         (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(CoverSideFull, CoverSideFull + CoverSideFeather, past)));
                 }

@@ -39,7 +39,7 @@ internal sealed class StormEyeShape
     /// <summary>How far past the edge a point once inside still counts as in the eye.</summary>
     internal const float ExitMargin = 25f;
 
-    /// <summary>The bottom of the band the clear eye plants its puffs in.</summary>
+    /// <summary>The bottom of the band of sizes the puffs start at.</summary>
     internal const float PuffMin = 1500f;
 
     /// <summary>The top of that band.</summary>

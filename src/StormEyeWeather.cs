@@ -24,40 +24,40 @@ internal static class StormEyeWeather
 
         // A measure of 1 or more is clear and 0 is the storm's heart. Inside the eye the clearness
         // lifts the measure toward clear.
-        float metre = Mathf.Max(influence.NormalizedDistance, influence.EyeClearness);
-        float bounds = StormAccess.CloudyBorder.Invoke(storms);
-        float levy = StormAccess.RainBorder.Invoke(storms);
+        float measure = Mathf.Max(influence.NormalizedDistance, influence.EyeClearness);
+        float cloudyBorder = StormAccess.CloudyBorder.Invoke(storms);
+        float rainBorder = StormAccess.RainBorder.Invoke(storms);
         // The storms' own working set is blended in place and then handed to the game.
         ref WeatherSet blended = ref StormAccess.BlendedSet.Invoke(storms);
-        VolufogSet sumMains;
-        if (metre >= 1f)
+        VolufogSet volufog;
+        if (measure >= 1f)
         {
             WeatherSet.CopyFrom(ref blended, region.clearWeather, false);
-            sumMains = region.clearVolufog;
+            volufog = region.clearVolufog;
         }
-        else if (metre > bounds)
+        else if (measure > cloudyBorder)
         {
             // The share is 0 at a measure of 1 (all clear) and 1 at the cloudy border (all
             // cloudy).
-            float share = Mathf.InverseLerp(1f, bounds, metre);
+            float share = Mathf.InverseLerp(1f, cloudyBorder, measure);
             WeatherSet.BlendSets(ref blended, region.clearWeather, region.cloudyWeather, share);
-            sumMains = LerpVolufog(region.clearVolufog, region.cloudyVolufog, share);
+            volufog = LerpVolufog(region.clearVolufog, region.cloudyVolufog, share);
         }
-        else if (metre > levy)
+        else if (measure > rainBorder)
         {
-            float share = Mathf.InverseLerp(bounds, levy, metre);
+            float share = Mathf.InverseLerp(cloudyBorder, rainBorder, measure);
             WeatherSet.BlendSets(ref blended, region.cloudyWeather, region.rainWeather, share);
-            sumMains = LerpVolufog(region.cloudyVolufog, region.rainVolufog, share);
+            volufog = LerpVolufog(region.cloudyVolufog, region.rainVolufog, share);
         }
         else
         {
-            float share = Mathf.InverseLerp(levy, 0f, metre);
+            float share = Mathf.InverseLerp(rainBorder, 0f, measure);
             WeatherSet.BlendSets(ref blended, region.rainWeather, region.stormWeather, share);
-            sumMains = LerpVolufog(region.rainVolufog, region.stormVolufog, share);
+            volufog = LerpVolufog(region.rainVolufog, region.stormVolufog, share);
         }
 
         // A null fog set leaves the current fog as it is.
-        ApplyVolufog(sumMains);
+        ApplyVolufog(volufog);
         weather.ChangeWeather(blended);
         return true;
     }
@@ -67,10 +67,10 @@ internal static class StormEyeWeather
     /// </summary>
     internal static void ApplyVolufog(VolufogSet set)
     {
-        VolufogManager market = VolufogManager.instance;
-        if (set != null && market != null)
+        VolufogManager manager = VolufogManager.instance;
+        if (set != null && manager != null)
         {
-            market.ApplySet(set);
+            manager.ApplySet(set);
         }
     }
 
