@@ -37,19 +37,19 @@ namespace BetterStorm
             float night = Sun.sun.GetNightLerp();
             var day = region.clearWeather.dayPalette;
             var dawnPalette = region.clearWeather.dawnPalette;
-            var night_ = NightPalette(weather);
+            var nightPalette = NightPalette(weather);
             // Each field blends day toward dawn by the dawn lerp, then that result toward night by
             // the night lerp.
             var before = new OceanColorPalette
             {
-                waterColor = Color.Lerp(Color.Lerp(day.waterColor, dawnPalette.waterColor, dawn), night_.waterColor, night),
-                surfaceColor = Color.Lerp(Color.Lerp(day.surfaceColor, dawnPalette.surfaceColor, dawn), night_.surfaceColor, night),
-                scatteringColor = Color.Lerp(Color.Lerp(day.scatteringColor, dawnPalette.scatteringColor, dawn), night_.scatteringColor, night),
-                fog = Color.Lerp(Color.Lerp(day.fog, dawnPalette.fog, dawn), night_.fog, night),
-                oceanSpecular = Mathf.Lerp(Mathf.Lerp(day.oceanSpecular, dawnPalette.oceanSpecular, dawn), night_.oceanSpecular, night),
-                sunColor = Color.Lerp(Color.Lerp(day.sunColor, dawnPalette.sunColor, dawn), night_.sunColor, night),
-                temperature = Mathf.Lerp(Mathf.Lerp(day.temperature, dawnPalette.temperature, dawn), night_.temperature, night),
-                tint = Mathf.Lerp(Mathf.Lerp(day.tint, dawnPalette.tint, dawn), night_.tint, night)
+                waterColor = Color.Lerp(Color.Lerp(day.waterColor, dawnPalette.waterColor, dawn), nightPalette.waterColor, night),
+                surfaceColor = Color.Lerp(Color.Lerp(day.surfaceColor, dawnPalette.surfaceColor, dawn), nightPalette.surfaceColor, night),
+                scatteringColor = Color.Lerp(Color.Lerp(day.scatteringColor, dawnPalette.scatteringColor, dawn), nightPalette.scatteringColor, night),
+                fog = Color.Lerp(Color.Lerp(day.fog, dawnPalette.fog, dawn), nightPalette.fog, night),
+                oceanSpecular = Mathf.Lerp(Mathf.Lerp(day.oceanSpecular, dawnPalette.oceanSpecular, dawn), nightPalette.oceanSpecular, night),
+                sunColor = Color.Lerp(Color.Lerp(day.sunColor, dawnPalette.sunColor, dawn), nightPalette.sunColor, night),
+                temperature = Mathf.Lerp(Mathf.Lerp(day.temperature, dawnPalette.temperature, dawn), nightPalette.temperature, night),
+                tint = Mathf.Lerp(Mathf.Lerp(day.tint, dawnPalette.tint, dawn), nightPalette.tint, night)
             };
             // Kept so the link's own shift can be separated out below. A temperature of 10 before
             // and 14 after gives an AocTemperature of 4.
@@ -221,8 +221,8 @@ namespace BetterStorm
             // unit as a positive one.
             float t = temperature / 55f, h = tint / 55f;
             float x = 0.31271f - t * (t < 0f ? 0.1f : 0.05f);
-            float D65 = 2.87f * x - 3f * x * x - 0.27509508f + h * 0.05f;
-            float u = x / D65, v = (1f - x - D65) / D65;
+            float y = 2.87f * x - 3f * x * x - 0.27509508f + h * 0.05f;
+            float u = x / y, v = (1f - x - y) / y;
             return new Vector3(0.949237f / (0.7328f * u + 0.4296f - 0.1624f * v), 1.03542f / (-0.7036f * u + 1.6975f + 0.0061f * v), 1.08728f / (0.0030f * u + 0.0136f + 0.9834f * v));
         }
 
@@ -273,15 +273,15 @@ namespace BetterStorm
             renderer.GetSharedMaterials(materials);
             var lit = new bool[materials.Count];
             bool any = false, whole = true, together = true;
-            var report = Color.clear;
+            var firstColour = Color.clear;
             for (int i = 0; i < materials.Count; i++)
             {
                 var material = materials[i];
                 lit[i] = material != null && material.shader != null && Array.IndexOf(LitShaders, material.shader.name) >= 0 && material.HasProperty(ColorId);
                 if (!lit[i]) { whole = false; continue; }
                 var colour = material.GetColor(ColorId);
-                together &= !any || colour == report;
-                report = any ? report : colour;
+                together &= !any || colour == firstColour;
+                firstColour = any ? firstColour : colour;
                 any = true;
             }
             materials.Clear();

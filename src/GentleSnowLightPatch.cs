@@ -29,15 +29,15 @@ namespace BetterStorm
         internal static void KeepSea(WeatherSet blended, Region region, float overcast)
         {
             Region alankh = AlankhRegion();
-            bool umbreklaKeepsSea = alankh != null && alankh.clearWeather != null && alankh.cloudyWeather != null;
-            Region sea = umbreklaKeepsSea ? alankh : region;
+            bool alankhKeepsSea = alankh != null && alankh.clearWeather != null && alankh.cloudyWeather != null;
+            Region sea = alankhKeepsSea ? alankh : region;
 
             Sea(ref blended.dayPalette, region.clearWeather.dayPalette, sea.clearWeather.dayPalette, sea.cloudyWeather.dayPalette, overcast);
             Sea(ref blended.dawnPalette, region.clearWeather.dawnPalette, sea.clearWeather.dawnPalette, sea.cloudyWeather.dawnPalette, overcast);
 
             // With the alankh source, tint follows its clear-to-cloudy change. Temperature starts
             // at the current region's clear value and ends at alankh's cloudy value.
-            if (umbreklaKeepsSea)
+            if (alankhKeepsSea)
             {
                 blended.dayPalette.tint = Mathf.Lerp(alankh.clearWeather.dayPalette.tint, alankh.cloudyWeather.dayPalette.tint, overcast);
                 blended.dawnPalette.tint = Mathf.Lerp(alankh.clearWeather.dawnPalette.tint, alankh.cloudyWeather.dawnPalette.tint, overcast);
@@ -142,7 +142,7 @@ namespace BetterStorm
         /// </summary>
         internal static float WhitePoint(float temperature)
         {
-            return 0.31271f - (temperature / 55f * (temperature < 0f ? LowFarAlpha : 0.05f));
+            return 0.31271f - (temperature / 55f * (temperature < 0f ? 0.1f : 0.05f));
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace BetterStorm
         /// </summary>
         internal static float FromWhitePoint(float x)
         {
-            return x <= 0.31271f ? (0.31271f - x) / 0.05f * 55f : -(x - 0.31271f) / LowFarAlpha * 55f;
+            return x <= 0.31271f ? (0.31271f - x) / 0.05f * 55f : -(x - 0.31271f) / 0.1f * 55f;
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace BetterStorm
 
             // Share of the recorded AocTemperature taken off: 1 with no overcast, 0.5 at full
             // overcast.
-            float cool = 1f - (overcast * LowerClouds);
+            float cool = 1f - (overcast * 0.5f);
             float cooled = ___finalPalette.temperature - cool * GentleSnowBefore.AocTemperature;
 
             // With follow 0 the temperature moves linearly toward Temperature by amount. With
@@ -220,8 +220,8 @@ namespace BetterStorm
             // Tint stays as it is unless the recorded share is positive.
             if (follow > 0f)
             {
-                float overDay = ___finalPalette.tint - cool * GentleSnowBefore.AocTint;
-                ___finalPalette.tint = Mathf.Lerp(overDay, GentleSnowBefore.Tint + (overcast * AlankhTintChange()), follow);
+                float cooledTint = ___finalPalette.tint - cool * GentleSnowBefore.AocTint;
+                ___finalPalette.tint = Mathf.Lerp(cooledTint, GentleSnowBefore.Tint + (overcast * AlankhTintChange()), follow);
             }
 
             // Gap between the pre-cooling temperature, capped at SeaReference, and Temperature,
@@ -537,7 +537,7 @@ namespace BetterStorm
 
                 // Saved and restored around ApplyPalette, so the call leaves the plugin's
                 // contribution and dayWeight as they were.
-                object lastDay = contribution.GetValue(plugin), lastWeight = dayWeight.GetValue(plugin);
+                object savedContribution = contribution.GetValue(plugin), savedDayWeight = dayWeight.GetValue(plugin);
                 FourArgs[0] = palette;
                 FourArgs[1] = weights;
                 FourArgs[2] = dawn;
@@ -546,8 +546,8 @@ namespace BetterStorm
                 // Invoke writes by-ref results back into the argument array, so the palette is
                 // read back from there.
                 palette = (OceanColorPalette)FourArgs[0];
-                contribution.SetValue(plugin, lastDay);
-                dayWeight.SetValue(plugin, lastWeight);
+                contribution.SetValue(plugin, savedContribution);
+                dayWeight.SetValue(plugin, savedDayWeight);
 
                 return Mathf.Clamp01(total) * (1f - Mathf.Clamp01(dawn)) * (1f - Mathf.Clamp01(night));
             }

@@ -107,7 +107,7 @@ namespace BetterStorm
         {
             // While the orb controls the wind, the saved target is kept. Otherwise ease 0 keeps it
             // and ease 1 gives the capped base wind.
-            DoldrumsWind.WindTarget(wind) = WindTotemCompatibility.OrbControlsWind ? normalTarget : Vector3.Lerp(normalTarget, Vector3.ClampMagnitude(Wind.currentBaseWind, 18f), ease);
+            DoldrumsWind.WindTarget(wind) = WindTotemCompatibility.OrbControlsWind ? normalTarget : Vector3.Lerp(normalTarget, Vector3.ClampMagnitude(Wind.currentBaseWind, GentleSnowRules.MaximumWindTarget), ease);
         }
 
         private static void Exit(Wind wind)
@@ -133,7 +133,7 @@ namespace BetterStorm
 
             // Inside the core the target is the base wind, with its length capped at 18 and its
             // direction kept.
-            ___currentWindTarget = Vector3.ClampMagnitude(Wind.currentBaseWind, 18f);
+            ___currentWindTarget = Vector3.ClampMagnitude(Wind.currentBaseWind, GentleSnowRules.MaximumWindTarget);
         }
     }
 }

@@ -96,7 +96,7 @@ namespace BetterStorm
             if (gentleSnow > 0f)
             {
                 // Gentle snow halves the lower cloud emission at full overcast.
-                float scale = Mathf.Lerp(1f, 0.5f, gentleSnow);
+                float scale = Mathf.Lerp(1f, GentleSnowLightPatch.LowerClouds, gentleSnow);
                 if (scale < 1f)
                 {
                     Scale(lowerClouds, scale);
@@ -147,7 +147,7 @@ namespace BetterStorm
             float startAlpha = main.startColor.color.a;
             // At overcast 1 the horizon keeps 0.1 of the start alpha, and at 0.5 it keeps 0.55.
             // With no overcast the factor is 1, which restores the start alpha.
-            float gentleFar = faded ? Mathf.Lerp(1f, 0.1f, overcast) : 1f;
+            float gentleFar = faded ? Mathf.Lerp(1f, GentleSnowLightPatch.LowFarAlpha, overcast) : 1f;
             for (int i = 0; i < count; i++)
             {
                 // Local-space positions are moved to world space so the altitude is measured from
@@ -156,7 +156,7 @@ namespace BetterStorm
                 float dx = pos.x - eye.x;
                 float dz = pos.z - eye.z;
                 float altitude = Mathf.Atan2(pos.y - eye.y, Mathf.Sqrt(dx * dx + dz * dz)) * Mathf.Rad2Deg;
-                float gentle = Mathf.Lerp(gentleFar, 1f, Mathf.InverseLerp(15f, 30f, altitude));
+                float gentle = Mathf.Lerp(gentleFar, 1f, Mathf.InverseLerp(GentleSnowLightPatch.LowFadeLow, GentleSnowLightPatch.LowFadeHigh, altitude));
                 Color32 baked = cloudBuffer[i].startColor;
                 // Alpha is rebuilt from the start alpha each pass, so repeated passes do not
                 // compound.
