@@ -140,7 +140,7 @@ namespace BetterStorm
             coverTop = top;
             coverAlpha = alpha;
             // Floored at 0.01 degrees so the fade never has zero width.
-            coverFade = Mathf.Max(SunLiftStep, fade);
+            coverFade = Mathf.Max(0.01f, fade);
         }
 
         // A band in each column that keeps its column's opacity between the

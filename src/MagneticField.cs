@@ -25,7 +25,7 @@ namespace BetterStorm
             ModStormController controller = ModStormFactory.Find(CustomStormId.MagneticMist);
             Transform eye = Camera.main != null ? Camera.main.transform : null;
             if (GameState.playing && controller != null && eye != null
-                && ((Behaviour)controller).isActiveAndEnabled
+                && controller.isActiveAndEnabled
                 && controller.Storm != null && controller.Storm.active)
             {
                 // Distance is measured from the camera, so instruments respond to where the view

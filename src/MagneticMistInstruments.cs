@@ -25,7 +25,7 @@ namespace BetterStorm
 
             // The wander offset about world up is applied on top of the compass's north rotation.
             Quaternion target = Quaternion.AngleAxis(
-                MagneticField.CompassOffsetDegrees(((Object)__instance).GetInstanceID()), Vector3.up)
+                MagneticField.CompassOffsetDegrees(__instance.GetInstanceID()), Vector3.up)
                 * Quaternion.Euler(NorthAngles(__instance));
             Transform transform = __instance.transform; // Cache
             // The stock magnetism value sets how quickly the needle settles.
@@ -45,7 +45,7 @@ namespace BetterStorm
         [HarmonyPostfix]
         private static void Postfix(ChronometerTime __instance)
         {
-            float offset = MagneticField.DialOffsetDegrees(((Object)__instance).GetInstanceID());
+            float offset = MagneticField.DialOffsetDegrees(__instance.GetInstanceID());
             // Outside the field the offset is exactly 0, and stock rotation is left alone.
             if (offset != 0f)
             {
@@ -70,7 +70,7 @@ namespace BetterStorm
             {
                 return;
             }
-            int seed = ((Object)__instance).GetInstanceID();
+            int seed = __instance.GetInstanceID();
             float globalTime = Sun.sun.globalTime;
             float offset = MagneticField.DialOffsetDegrees(seed);
             // Both hands are rebuilt from globalTime every frame, at 30 degrees per hour and 360

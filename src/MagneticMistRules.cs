@@ -59,7 +59,7 @@ namespace BetterStorm
             return Mathf.Max(current, towardNearCap);
         }
 
-        /// <summary>Index for the horn's fog blend (MistFog / MistFogPeak); 0 outside, 1 at the near cap.</summary>
+        /// <summary>Index for the mist's fog blend (MistFog / MistFogPeak); 0 outside, 1 at the near cap.</summary>
         internal static float FogFactor(float distance)
         {
             // With current 0 this is 0 beyond 7000, 0.32 at 4500 and 1 inside 3850.
@@ -166,8 +166,8 @@ namespace BetterStorm
             return 0.15f + 0.85f * m;
         }
 
-        /// <summary>Horn's own rain: starts at 0.66 and is full by 0.33.</summary>
-        /// <param name="normalized">The template's near-shell NormalizedDistance: 0 at the eye, 1 at its horn edge.</param>
+        /// <summary>The mist's own rain: starts at 0.66 and is full by 0.33.</summary>
+        /// <param name="normalized">The template's near-shell NormalizedDistance: 0 at the eye, 1 at its outer edge.</param>
         internal static float RainTarget(float normalized)
         {
             // Rain is 0 at 0.66 or more and 3 at 0.33 or less. For example, 0.495 gives 1.5.

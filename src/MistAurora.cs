@@ -289,7 +289,7 @@ internal sealed class MistAurora : MonoBehaviour
         float top = BankTop;
         float low = (wall ? WallCentreFrom : TopCentreFrom) * top;
         float high = (wall ? WallCentreTo : TopCentreTo) * top;
-        int particles = wall ? 900 : 500;
+        int particles = wall ? MagneticMistRules.BankWallPuffs : MagneticMistRules.BankTopPuffs;
 
         // Offsets by the storm's height so the emitter base lands at world height `low`. This
         // holds while the parent sits at the storm's height. Wall: 90..337.5; top: 225..360.
@@ -330,8 +330,8 @@ internal sealed class MistAurora : MonoBehaviour
         shape.enabled = true;
         shape.shapeType = ParticleSystemShapeType.ConeVolume;
         shape.angle = 0f;
-        shape.radius = wall ? 3850f : 3350f;
-        shape.radiusThickness = wall ? StormEyeShape.RingThickness(3300f, 3850f) : 1f;
+        shape.radius = wall ? MagneticMistRules.BankWallOuter : MagneticMistRules.BankTopRadius;
+        shape.radiusThickness = wall ? StormEyeShape.RingThickness(MagneticMistRules.BankWallInner, MagneticMistRules.BankWallOuter) : 1f;
         shape.length = Mathf.Max(1f, high - low);
         shape.arc = 360f;
         // An angle-0 cone volume turned -90° about X is an upright cylinder whose length is the
@@ -862,7 +862,7 @@ internal sealed class MistAurora : MonoBehaviour
         Camera view = Camera.main;
         Vector3 viewLocal = view != null ? transform.InverseTransformPoint(view.transform.position) : Vector3.zero;
         viewDistance = new Vector2(viewLocal.x, viewLocal.z).magnitude;
-        sight = 1f - StormEyeShape.Haze(viewDistance, ViewLimit, 0f, 1500f);
+        sight = 1f - StormEyeShape.Haze(viewDistance, ViewLimit, 0f, StormEyeShape.SightFade);
 
         bool draw = viewDistance < ViewLimit && shown > 0f;
         if (meshRenderer.enabled != draw)
@@ -913,7 +913,7 @@ internal sealed class MistAurora : MonoBehaviour
         }
 
         Color fogColor = RenderSettings.fogColor;
-        float haze = StormEyeShape.Haze(viewDistance, ViewLimit, 0f, 1500f);
+        float haze = StormEyeShape.Haze(viewDistance, ViewLimit, 0f, StormEyeShape.SightFade);
         // The bank is darkened by CloudTone up close and eases to the plain fog colour as haze
         // rises, so it melts into the fog at distance.
         Color emission = Color.Lerp(fogColor * CloudTone, fogColor, haze);
