@@ -57,8 +57,8 @@ internal static class StormRainRules
         // Reserves 20% headroom over the most particles alive at once (emission times the longest
         // lifetime), rounded up to a multiple of 2000. For example, 7000/s * 2.6 s * 1.2 = 21840,
         // which gives ceil(10.92) = 11 blocks, so 22000.
-        var requiredCapacity = Math.Ceiling(emission * MaximumLifetime * 1.2d / 2000.0d);
-        return (int)requiredCapacity * 2000;
+        var blocks = Math.Ceiling(emission * MaximumLifetime * 1.2d / 2000.0d);
+        return (int)blocks * 2000;
     }
 
     internal static bool IsRainStorm(StormKind kind) =>
@@ -95,7 +95,7 @@ internal static class StormRainRules
                 3.0f,
                 0.12f,
                 0.24f,
-                WindInfluence),
+                0.6f),
             StormKind.Hurricane => new StormRainProfile(
                 14000.0f,
                 8.0f,

@@ -155,11 +155,11 @@ internal static class ThunderPoolRegistry
         if (controller == null)
             return;
 
-        foreach (var museumSource in controller.GetComponentsInChildren<
+        foreach (var lightning in controller.GetComponentsInChildren<
                      WanderingStormLightning>(true))
         {
             // Reset only stops playback; the pools stay for reuse.
-            if (Pools.TryGetValue(museumSource, out var pool))
+            if (Pools.TryGetValue(lightning, out var pool))
                 pool.StopAll();
         }
     }
