@@ -61,14 +61,14 @@ namespace BetterStorm
 
         internal static float GetParkingLatitude(float maximumLatitude)
         {
-            return maximumLatitude - 0.05f;
+            return maximumLatitude - GentleSnowRules.ParkingLatitudeBuffer;
         }
 
         internal static float GetMinimumDistanceToLatitude(float playerLatitude, float targetLatitude)
         {
             // Counts 9000 units per degree north of the target, and 0 at or below it. Latitude 38
             // with a maximum of 37 parks at 36.95 and gives 9450.
-            return Mathf.Max(0f, playerLatitude - targetLatitude) * 9000f;
+            return Mathf.Max(0f, playerLatitude - targetLatitude) * GentleSnowRules.WorldUnitsPerLatitude;
         }
 
         internal static bool ShouldPark(float playerLatitude, float maximumLatitude, float relocationDistance)

@@ -43,7 +43,7 @@ namespace BetterStorm
                 if (WindTotemCompatibility.OrbControlsWind) return true;
                 // High Pressure gusts can dip to 0.67 of the wind. The ceiling comes from GustMax
                 // at the current weather lerp.
-                ___currentGustTarget = ___currentWindTarget * Random.Range(0.67f, DoldrumsRules.GustMax(influence.WeatherLerp));
+                ___currentGustTarget = ___currentWindTarget * Random.Range(DoldrumsRules.GustMin, DoldrumsRules.GustMax(influence.WeatherLerp));
                 return false;
             }
 
