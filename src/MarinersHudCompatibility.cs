@@ -117,7 +117,7 @@ namespace BetterStorm
                 float hours = Mathf.Repeat(
                     (preferLocal != null && preferLocal.Value ? Sun.sun.localTime : Sun.sun.globalTime) +
                     MagneticField.DialOffsetDegrees(TimeSeed) / 360.0f, 24.0f);
-                timeTextField.SetValue(__instance, (string)formatTime.Invoke(null, new object[] { hours }));
+                timeTextField.SetValue(__instance, formatTime.Invoke(null, new object[] { hours }));
             }
         }
 

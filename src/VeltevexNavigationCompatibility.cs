@@ -90,7 +90,7 @@ namespace BetterStorm
             Transform card;
             // With no field strength or no card, nothing is turned and the postfix receives 0.
             if (MagneticField.Strength <= 0.0f ||
-                (card = field.GetValue(instance) as Transform) == null || card == null) return 0.0f;
+                (card = field.GetValue(instance) as Transform) == null) return 0.0f;
             // Keyed by the compass's instance id, so each compass gets its own offset for as long
             // as the object lives.
             float offset = MagneticField.CompassOffsetDegrees(((UnityEngine.Object)instance).GetInstanceID());
@@ -105,7 +105,7 @@ namespace BetterStorm
             // A zero offset means the prefix turned nothing back, so there is nothing to add.
             if (offset == 0.0f) return;
             Transform card = field.GetValue(instance) as Transform;
-            if (card != null && card != null)
+            if (card != null)
                 card.localRotation = Quaternion.Euler(0.0f, offset, 0.0f) * card.localRotation;
         }
     }

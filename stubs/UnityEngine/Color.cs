@@ -132,7 +132,7 @@ namespace UnityEngine
 
         public Color Evaluate(float time)
         {
-            Color c = Sample(colors, time, k => k.time, k => (Vector4)k.color);
+            Color c = Sample(colors, time, k => k.time, k => k.color);
             c.a = Sample(alphas, time, k => k.time, k => new Vector4(k.alpha, 0f, 0f, 0f)).x;
             return c;
         }
