@@ -85,7 +85,8 @@ namespace BetterStorm
             Radius = radius;
             WeatherRange = weatherRange;
             OuterEdge = radius + weatherRange;
-            // 1 inside the radius, falling to 0 at the outer edge. The numbers above give 0.5.
+            // 1 inside the radius, falling to 0 at the outer edge. Radius 1000, range 2000 and
+            // distance 2000 give 0.5.
             WeatherLerp = Mathf.InverseLerp(OuterEdge, radius, centerDistance);
         }
 
