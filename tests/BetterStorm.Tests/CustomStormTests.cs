@@ -93,7 +93,7 @@ namespace BetterStorm.Tests
             using (var game = new GameHarness(new GameSceneOptions { latitude = 34f }))
             {
                 game.Step(0.5f);
-                Assert.Equal(new Vector3(0f, 0f, (GentleSnowRules.GetParkingLatitude(GentleSnowRules.MinimumLatitude) - 34f) * GentleSnowRules.WorldUnitsPerLatitude), game.Storm(CustomStormId.GentleSnow).transform.position);
+                Assert.Equal(new Vector3(0f, 0f, (GentleSnowRules.GetParkingLatitude(GentleSnowRules.MinimumLatitude) - 34f) * 9000f), game.Storm(CustomStormId.GentleSnow).transform.position);
             }
         }
 
